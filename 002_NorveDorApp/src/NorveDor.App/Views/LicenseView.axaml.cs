@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+
+namespace NorveDor.App.Views;
+
+public partial class LicenseView : UserControl
+{
+    public LicenseView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace NorveDor.App.Views;
+
+public partial class MultiTenantView : UserControl
+{
+    public MultiTenantView() => InitializeComponent();
+}

@@ -1,0 +1,14 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using NorveDor.App.ViewModels;
+using NorveDor.DataCompare.Models;
+
+namespace NorveDor.App.Views;
+
+public partial class SchemaCompareView : UserControl
+{
+    public SchemaCompareView()
+    {
+        InitializeComponent();
+    }
+}

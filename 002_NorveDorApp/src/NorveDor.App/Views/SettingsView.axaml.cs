@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+using NorveDor.App.ViewModels;
+
+namespace NorveDor.App.Views;
+
+public partial class SettingsView : UserControl
+{
+    public SettingsView()
+    {
+        InitializeComponent();
+    }
+}
