@@ -52,19 +52,6 @@ public sealed class MultiTenantConfig
     };
 }
 
-/// <summary>Estado de una base respecto de la maestra.</summary>
-public enum TenantState
-{
-    /// <summary>Igual a la maestra.</summary>
-    AlDia,
-
-    /// <summary>Tiene diferencias con la maestra.</summary>
-    Desfasada,
-
-    /// <summary>No se pudo comparar.</summary>
-    Error
-}
-
 /// <summary>Resultado de comparar la maestra contra una base concreta.</summary>
 public sealed class TenantComparisonResult
 {
