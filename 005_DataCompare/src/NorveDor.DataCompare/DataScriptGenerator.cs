@@ -124,7 +124,7 @@ public sealed class DataScriptGenerator : IDataScriptGenerator
     /// </summary>
     private static void EscribirInserts(StringBuilder sb, TableCompareResult tabla, DataCompareOptions opciones)
     {
-        var filas = tabla.Diferencias.Where(d => d.Estado == DifferenceState.OnlyInSource && d.ValoresOrigen is not null).ToList();
+        var filas = tabla.Diferencias.Where(d => d.Estado == DifferenceState.SoloEnOrigen && d.ValoresOrigen is not null).ToList();
         if (filas.Count == 0) return;
 
         var destino = SqlIdentifier.QuoteTwoPart(tabla.Configuracion.EsquemaDestino, tabla.Configuracion.TablaDestino);
@@ -157,7 +157,7 @@ public sealed class DataScriptGenerator : IDataScriptGenerator
     /// <summary>Filas que difieren: se actualizan poniendo el valor que trae el origen.</summary>
     private static void EscribirUpdates(StringBuilder sb, TableCompareResult tabla, DataCompareOptions opciones)
     {
-        var filas = tabla.Diferencias.Where(d => d.Estado == DifferenceState.Different && d.ValoresOrigen is not null).ToList();
+        var filas = tabla.Diferencias.Where(d => d.Estado == DifferenceState.Diferente && d.ValoresOrigen is not null).ToList();
         if (filas.Count == 0) return;
 
         var destino = SqlIdentifier.QuoteTwoPart(tabla.Configuracion.EsquemaDestino, tabla.Configuracion.TablaDestino);
@@ -194,7 +194,7 @@ public sealed class DataScriptGenerator : IDataScriptGenerator
     /// <summary>Filas que solo están en el destino: se borran para que queden iguales al origen.</summary>
     private static void EscribirDeletes(StringBuilder sb, TableCompareResult tabla, DataCompareOptions opciones)
     {
-        var filas = tabla.Diferencias.Where(d => d.Estado == DifferenceState.OnlyInTarget).ToList();
+        var filas = tabla.Diferencias.Where(d => d.Estado == DifferenceState.SoloEnDestino).ToList();
         if (filas.Count == 0) return;
 
         var destino = SqlIdentifier.QuoteTwoPart(tabla.Configuracion.EsquemaDestino, tabla.Configuracion.TablaDestino);

@@ -95,7 +95,7 @@ public sealed class HtmlReportGenerator : IReportGenerator
             sb.AppendLine($"<td class=\"mono\">{HtmlTemplate.E(diferencia.Esquema)}</td>");
             sb.AppendLine($"<td class=\"mono\">{HtmlTemplate.E(diferencia.Nombre)}</td>");
             sb.AppendLine($"<td>{(diferencia.Incluido ? "Sí" : "No")}</td>");
-            sb.AppendLine(diferencia.Riesgo == RiskLevel.Seguro
+            sb.AppendLine(diferencia.Riesgo == RiskLevel.Ninguno
                 ? "<td></td>"
                 : $"<td>{HtmlTemplate.Pill(diferencia.Riesgo.DisplayName(), diferencia.Riesgo.ColorHex())} " +
                   $"<span class=\"nota\">{HtmlTemplate.E(diferencia.MotivoRiesgo)}</span></td>");
@@ -113,7 +113,7 @@ public sealed class HtmlReportGenerator : IReportGenerator
         if (incluirDiffs)
         {
             var conDiferencia = resultado.Diferencias
-                .Where(d => d.Estado != DifferenceState.Iguales)
+                .Where(d => d.Estado != DifferenceState.Igual)
                 .Where(d => !string.IsNullOrWhiteSpace(d.ScriptOrigen) ||
                             !string.IsNullOrWhiteSpace(d.ScriptDestino))
                 .Take(MaximoDiffs)
@@ -123,7 +123,7 @@ public sealed class HtmlReportGenerator : IReportGenerator
             {
                 sb.AppendLine("<h2>Detalle objeto por objeto</h2>");
                 if (resultado.Diferencias.Count(
-                        d => d.Estado != DifferenceState.Iguales) > MaximoDiffs)
+                        d => d.Estado != DifferenceState.Igual) > MaximoDiffs)
                 {
                     sb.AppendLine("<p class=\"nota\">Se muestran los primeros " +
                                   $"{MaximoDiffs} objetos " +
@@ -206,7 +206,7 @@ public sealed class HtmlReportGenerator : IReportGenerator
             }
             else
             {
-                var estado = tabla.SonIguales ? DifferenceState.Iguales : DifferenceState.Distintos;
+                var estado = tabla.SonIguales ? DifferenceState.Igual : DifferenceState.Diferente;
                 sb.AppendLine($"<td>{HtmlTemplate.Pill(estado.DisplayName(), estado.ColorHex())}</td>");
             }
 
@@ -387,7 +387,7 @@ public sealed class HtmlReportGenerator : IReportGenerator
         sb.AppendLine(HtmlTemplate.Pill(diferencia.Estado.DisplayName(), diferencia.Estado.ColorHex()));
         sb.AppendLine($"<span class=\"mono\">{HtmlTemplate.E(diferencia.NombreCompleto)}</span>");
         sb.AppendLine($"<span class=\"nota\">{HtmlTemplate.E(diferencia.Tipo.DisplayName())}</span>");
-        if (diferencia.Riesgo != RiskLevel.Seguro)
+        if (diferencia.Riesgo != RiskLevel.Ninguno)
         {
             sb.AppendLine(HtmlTemplate.Pill(diferencia.Riesgo.DisplayName(), diferencia.Riesgo.ColorHex()));
         }
@@ -545,8 +545,8 @@ public sealed class HtmlReportGenerator : IReportGenerator
 
     private static (string Texto, string Color) EstadoTenant(TenantState estado) => estado switch
     {
-        TenantState.Correcta => ("Al día", DifferenceState.Iguales.ColorHex()),
-        TenantState.DesfasadaEsquema => ("Desfasada", DifferenceState.SoloEnDestino.ColorHex()),
+        TenantState.AlDia => ("Al día", DifferenceState.Igual.ColorHex()),
+        TenantState.Desfasada => ("Desfasada", DifferenceState.SoloEnDestino.ColorHex()),
         TenantState.Error => ("Error", RiskLevel.Destructivo.ColorHex()),
         TenantState.Cancelada => ("Cancelada", "#9E9E9E"),
         TenantState.Comparando => ("Comparando", "#2196F3"),

@@ -96,7 +96,7 @@ public sealed class DacFxSchemaComparer : ISchemaComparer
         origen.Validate(nameof(origen));
         destino.Validate(nameof(destino));
 
-        if (destino.Tipo != SchemaSourceKind.Database)
+        if (destino.Tipo != SchemaSourceKind.BaseDatos)
         {
             throw new InvalidOperationException(
                 "Solo se puede generar un script de sincronización cuando el destino es una base de datos.");
@@ -147,7 +147,7 @@ public sealed class DacFxSchemaComparer : ISchemaComparer
         origen.Validate(nameof(origen));
         destino.Validate(nameof(destino));
 
-        if (destino.Tipo != SchemaSourceKind.Database)
+        if (destino.Tipo != SchemaSourceKind.BaseDatos)
         {
             throw new InvalidOperationException(
                 "Solo se pueden aplicar cambios cuando el destino es una base de datos.");
@@ -252,7 +252,7 @@ public sealed class DacFxSchemaComparer : ISchemaComparer
                     TipoDacFx = tipo.Name,
                     Esquema = esquema,
                     Nombre = nombre,
-                    Estado = DifferenceState.Equal,
+                    Estado = DifferenceState.Igual,
                     Incluido = false,
                     SePuedeExcluir = false
                 });
@@ -333,9 +333,9 @@ public sealed class DacFxSchemaComparer : ISchemaComparer
 
         var estado = diferencia.UpdateAction switch
         {
-            SchemaUpdateAction.Delete => DifferenceState.OnlyInDestination,
-            SchemaUpdateAction.Add => DifferenceState.OnlyInOrigin,
-            _ => DifferenceState.Different
+            SchemaUpdateAction.Delete => DifferenceState.SoloEnDestino,
+            SchemaUpdateAction.Add => DifferenceState.SoloEnOrigen,
+            _ => DifferenceState.Diferente
         };
 
         // Los scripts del lado origen/destino solo se piden una vez por objeto raíz:
@@ -453,21 +453,21 @@ public sealed class DacFxSchemaComparer : ISchemaComparer
     /// </summary>
     private static void EvaluarRiesgo(ModelSchemaDifference modelo)
     {
-        if (modelo.Estado == DifferenceState.OnlyInDestination)
+        if (modelo.Estado == DifferenceState.SoloEnDestino)
         {
             // Se eliminaría el objeto entero: destructivo (e incluye sus datos si es una tabla o una columna).
-            modelo.Riesgo = modelo.Tipo is SqlObjectType.Table or SqlObjectType.Column
-                ? RiskLevel.Critical
-                : RiskLevel.Warning;
+            modelo.Riesgo = modelo.Tipo is SqlObjectType.Tabla or SqlObjectType.Columna
+                ? RiskLevel.Destructivo
+                : RiskLevel.Advertencia;
             modelo.MotivoRiesgo = $"Se eliminaría {modelo.Tipo.DisplayName().ToLowerInvariant()} '{modelo.NombreCompleto}'" +
-                                  (modelo.Riesgo == RiskLevel.Critical ? " y sus datos." : ".");
+                                  (modelo.Riesgo == RiskLevel.Destructivo ? " y sus datos." : ".");
             return;
         }
 
         // Una columna distinta puede truncar datos.
-        if (modelo.Estado == DifferenceState.Different && modelo.Tipo == SqlObjectType.Column)
+        if (modelo.Estado == DifferenceState.Diferente && modelo.Tipo == SqlObjectType.Columna)
         {
-            modelo.Riesgo = RiskLevel.Warning;
+            modelo.Riesgo = RiskLevel.Advertencia;
             modelo.MotivoRiesgo = "Cambia la definición de la columna; revisa si puede truncar datos.";
             return;
         }
@@ -476,7 +476,7 @@ public sealed class DacFxSchemaComparer : ISchemaComparer
         // que el analizador de riesgo estándar sí sabe inspeccionar.
         var hallazgos = RiskAnalyzer.Analyze(modelo.ScriptDestino);
         var nivel = RiskAnalyzer.MaxLevel(hallazgos);
-        if (nivel > RiskLevel.Ok)
+        if (nivel > RiskLevel.Ninguno)
         {
             modelo.Riesgo = nivel;
             modelo.MotivoRiesgo = hallazgos.First(h => h.Nivel == nivel).Descripcion;

@@ -134,7 +134,7 @@ internal static class ComandoMulti
             SchemaSource maestra = OrigenCli.Interpretar(maestraTexto);
 
             string? cadenaDestinos = servidorTexto
-                                     ?? (maestra.Tipo == SchemaSourceKind.SqlServer ? maestra.CadenaConexion : null);
+                                     ?? (maestra.Tipo == SchemaSourceKind.BaseDatos ? maestra.CadenaConexion : null);
 
             if (string.IsNullOrWhiteSpace(cadenaDestinos))
             {
@@ -203,10 +203,10 @@ internal static class ComandoMulti
             {
                 string estado = base_.Estado switch
                 {
-                    TenantState.UpToDate => "al día",
-                    TenantState.Drifted => $"{base_.TotalDiferencias} diferencias",
+                    TenantState.AlDia => "al día",
+                    TenantState.Desfasada => $"{base_.TotalDiferencias} diferencias",
                     TenantState.Error => $"ERROR: {base_.Error}",
-                    TenantState.Canceled => "cancelada",
+                    TenantState.Cancelada => "cancelada",
                     _ => "pendiente"
                 };
 

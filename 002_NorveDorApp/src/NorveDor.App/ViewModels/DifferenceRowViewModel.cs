@@ -56,35 +56,35 @@ public sealed partial class DifferenceRowViewModel : ObservableObject
 
     public string Tipo => EsGrupo ? string.Empty : Diferencia!.Tipo.DisplayName();
 
-    public string EsquemaOrigen => EsGrupo || Diferencia!.Estado == DifferenceState.OnlyTarget
+    public string EsquemaOrigen => EsGrupo || Diferencia!.Estado == DifferenceState.SoloEnDestino
         ? string.Empty
         : Diferencia.Esquema;
 
-    public string NombreOrigen => EsGrupo || Diferencia!.Estado == DifferenceState.OnlyTarget
+    public string NombreOrigen => EsGrupo || Diferencia!.Estado == DifferenceState.SoloEnDestino
         ? string.Empty
         : Diferencia.Nombre;
 
-    public string EsquemaDestino => EsGrupo || Diferencia!.Estado == DifferenceState.OnlyOrigin
+    public string EsquemaDestino => EsGrupo || Diferencia!.Estado == DifferenceState.SoloEnOrigen
         ? string.Empty
         : Diferencia.Esquema;
 
-    public string NombreDestino => EsGrupo || Diferencia!.Estado == DifferenceState.OnlyOrigin
+    public string NombreDestino => EsGrupo || Diferencia!.Estado == DifferenceState.SoloEnOrigen
         ? string.Empty
         : Diferencia.Nombre;
 
-    public DifferenceState Estado => EsGrupo ? DifferenceState.EqualByName : Diferencia!.Estado;
+    public DifferenceState Estado => EsGrupo ? DifferenceState.Igual : Diferencia!.Estado;
 
     public string Simbolo => EsGrupo ? string.Empty : Diferencia!.Estado.Symbol();
 
-    public RiskLevel Riesgo => EsGrupo ? RiskLevel.None : Diferencia!.Riesgo;
+    public RiskLevel Riesgo => EsGrupo ? RiskLevel.Ninguno : Diferencia!.Riesgo;
 
     /// <summary>True si el objeto tiene riesgo.</summary>
-    public bool TieneRiesgo => Riesgo != RiskLevel.None;
+    public bool TieneRiesgo => Riesgo != RiskLevel.Ninguno;
 
     /// <summary>Motivo breve del riesgo (para la celda "Riesgo").</summary>
     public string? MotivoRiesgo => EsGrupo ? null : Diferencia!.MotivoRiesgo;
 
-    public bool SePuedeMarcar => !EsGrupo && Diferencia!.SePuedeExcluir && Diferencia.Estado != DifferenceState.EqualByName;
+    public bool SePuedeMarcar => !EsGrupo && Diferencia!.SePuedeExcluir && Diferencia.Estado != DifferenceState.Igual;
 
     /// <summary>Texto descriptivo de la fila (grupo o diferencia individual).</summary>
     public override string ToString() => EsGrupo ? TextoGrupo : Diferencia!.ToString();

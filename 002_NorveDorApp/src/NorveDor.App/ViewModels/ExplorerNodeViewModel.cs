@@ -50,15 +50,15 @@ public sealed partial class ExplorerNodeViewModel : ObservableObject
     public string Icono => Tipo switch
     {
         SqlObjectType.Servidor => "🖧",
-        SqlObjectType.Base => "🗄️",
+        SqlObjectType.BaseDatos => "🗄️",
         SqlObjectType.Carpeta => "📁",
         SqlObjectType.Tabla => "📋",
         SqlObjectType.Vista => "🔎",
         SqlObjectType.Procedimiento => "⚙️",
-        SqlObjectType.Funcion or SqlObjectType.FuncionEscalar => "🔢",
-        SqlObjectType.Desencadenador => "⚡",
+        SqlObjectType.FuncionTabla or SqlObjectType.FuncionEscalar => "🔢",
+        SqlObjectType.Disparador => "⚡",
         SqlObjectType.Esquema => "🏷️",
-        SqlObjectType.TipoUsuario => "📐",
+        SqlObjectType.TipoDefinidoUsuario => "📐",
         SqlObjectType.Secuencia => "🔢",
         SqlObjectType.Sinonimo => "🔗",
         _ => "📁"
@@ -67,8 +67,8 @@ public sealed partial class ExplorerNodeViewModel : ObservableObject
     /// <summary>Tablas, vistas y módulos tienen definición (DDL) que se puede ver.</summary>
     public bool SePuedeVerScript => Tipo is SqlObjectType.Tabla
         or SqlObjectType.Vista or SqlObjectType.Procedimiento
-        or SqlObjectType.Funcion or SqlObjectType.FuncionEscalar
-        or SqlObjectType.Desencadenador;
+        or SqlObjectType.FuncionTabla or SqlObjectType.FuncionEscalar
+        or SqlObjectType.Disparador;
 
     private async Task CargarAsync()
     {

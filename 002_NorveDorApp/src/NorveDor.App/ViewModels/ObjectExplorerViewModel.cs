@@ -115,7 +115,7 @@ public sealed partial class ObjectExplorerViewModel : DocumentViewModel
 
         foreach (var baseDatos in bases)
         {
-            nodo.Hijos.Add(new ExplorerNodeViewModel(baseDatos, SqlObjectType.Base,
+            nodo.Hijos.Add(new ExplorerNodeViewModel(baseDatos, SqlObjectType.BaseDatos,
                 CargarCarpetasAsync, tieneHijos: true)
             {
                 CadenaConexion = nodo.CadenaConexion,
@@ -130,7 +130,7 @@ public sealed partial class ObjectExplorerViewModel : DocumentViewModel
         var carpetas = new[]
         {
             SqlObjectType.Tabla, SqlObjectType.Vista, SqlObjectType.Procedimiento,
-            SqlObjectType.Funcion, SqlObjectType.FuncionEscalar, SqlObjectType.Desencadenador,
+            SqlObjectType.FuncionTabla, SqlObjectType.FuncionEscalar, SqlObjectType.Disparador,
             SqlObjectType.Secuencia, SqlObjectType.Sinonimo
         };
 

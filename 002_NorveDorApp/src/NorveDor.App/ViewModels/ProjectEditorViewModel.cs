@@ -35,7 +35,7 @@ public sealed partial class ProjectEditorViewModel : DocumentViewModel
     /// <summary>Los tipos de comparación que se eligen al crear un proyecto.</summary>
     public static IReadOnlyList<ProjectKind> TiposProyecto { get; } =
     [
-        ProjectKind.SchemaCompare, ProjectKind.DataCompare, ProjectKind.MultiTenant
+        ProjectKind.Esquema, ProjectKind.Datos, ProjectKind.MultiTenant
     ];
 
     /// <summary>La mesa de comparación de datos, tabla por tabla.</summary>
@@ -44,13 +44,13 @@ public sealed partial class ProjectEditorViewModel : DocumentViewModel
     public EndpointViewModel Origen { get; }
     public EndpointViewModel Destino { get; }
 
-    public bool EsEsquema => TipoProyecto == ProjectKind.SchemaCompare;
-    public bool EsDatos => TipoProyecto == ProjectKind.DataCompare;
+    public bool EsEsquema => TipoProyecto == ProjectKind.Esquema;
+    public bool EsDatos => TipoProyecto == ProjectKind.Datos;
     public bool EsMultiTenant => TipoProyecto == ProjectKind.MultiTenant;
     public string TextoAyudaTipo => TipoProyecto switch
     {
-        ProjectKind.SchemaCompare => "Compara la estructura de dos bases y genera el script de sincronización.",
-        ProjectKind.DataCompare => "Compara las filas tabla por tabla y genera INSERT, UPDATE y DELETE.",
+        ProjectKind.Esquema => "Compara la estructura de dos bases y genera el script de sincronización.",
+        ProjectKind.Datos => "Compara las filas tabla por tabla y genera INSERT, UPDATE y DELETE.",
         _ => "Compara una base maestra contra varias bases destino a la vez.",
     };
 
@@ -86,7 +86,7 @@ public sealed partial class ProjectEditorViewModel : DocumentViewModel
     /// <summary>Vuelve a montar la rejilla de opciones según el tipo del proyecto.</summary>
     private void RecargarOpciones()
     {
-        Opciones.Cargar(TipoProyecto == ProjectKind.DataCompare
+        Opciones.Cargar(TipoProyecto == ProjectKind.Datos
             ? OptionsGridViewModel.ParaDatos(Proyecto.OpcionesDatos)
             : OptionsGridViewModel.ParaEsquema(Proyecto.OpcionesEsquema));
     }
@@ -104,7 +104,7 @@ public sealed partial class ProjectEditorViewModel : DocumentViewModel
     {
         Proyecto = new ComparisonProject();
         NombreProyecto = Proyecto.Nombre = "Sin título 1";
-        TipoProyecto = ProjectKind.SchemaCompare;
+        TipoProyecto = ProjectKind.Esquema;
         RecargarOpciones();
         ActualizarTitulo();
     }
@@ -132,13 +132,13 @@ public sealed partial class ProjectEditorViewModel : DocumentViewModel
 
         switch (TipoProyecto)
         {
-            case ProjectKind.SchemaCompare:
+            case ProjectKind.Esquema:
                 SchemaCompareViewModel esquema = ActivatorUtilities.CreateInstance<SchemaCompareViewModel>(_servicios, _principal);
                 esquema.Configurar(Proyecto, Origen.Descripcion, Destino.Descripcion);
                 _principal.AbrirDocumento(esquema);
                 await esquema.CompararAsync().ConfigureAwait(true);
                 break;
-            case ProjectKind.DataCompare:
+            case ProjectKind.Datos:
                 DataCompareViewModel datos = ActivatorUtilities.CreateInstance<DataCompareViewModel>(_servicios, _principal);
                 datos.Configurar(Proyecto, Origen.Descripcion, Destino.Descripcion);
                 _principal.AbrirDocumento(datos);
@@ -204,7 +204,7 @@ public sealed partial class ProjectEditorViewModel : DocumentViewModel
     [RelayCommand]
     private async Task DescubrirTablasAsync()
     {
-        if (TipoProyecto != ProjectKind.DataCompare) return;
+        if (TipoProyecto != ProjectKind.Datos) return;
         await EjecutarAsync("Buscando tablas comparables", async (progreso, ct) =>
         {
             var resultado = await _emparejador.DiscoverAsync(

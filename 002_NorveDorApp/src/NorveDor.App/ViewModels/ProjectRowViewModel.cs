@@ -19,15 +19,15 @@ public sealed partial class ProjectRowViewModel : ObservableObject
     public ProjectKind Tipo => Entrada.Tipo;
     public string TextoTipo => Tipo switch
     {
-        ProjectKind.SchemaCompare => "Tipo de proyecto: Comparación de esquemas",
-        ProjectKind.DataCompare => "Tipo de proyecto: Comparación de datos",
+        ProjectKind.Esquema => "Tipo de proyecto: Comparación de esquemas",
+        ProjectKind.Datos => "Tipo de proyecto: Comparación de datos",
         _ => "Tipo de proyecto: Multi-tenant",
     };
 
     public string Icono => Tipo switch
     {
-        ProjectKind.SchemaCompare => "⚖\uFE0F",
-        ProjectKind.DataCompare => "📋",
+        ProjectKind.Esquema => "⚖\uFE0F",
+        ProjectKind.Datos => "📋",
         _ => "🏢",
     };
 

@@ -133,11 +133,11 @@ public sealed partial class SchemaCompareViewModel : DocumentViewModel
             {
                 var destino = dif.Tipo switch
                 {
-                    Core.Models.SqlObjectType.Column => DetalleColumnas,
-                    Core.Models.SqlObjectType.Index => DetalleIndices,
-                    Core.Models.SqlObjectType.Constraint => DetalleRestricciones,
-                    Core.Models.SqlObjectType.ForeignKey => DetalleLlavesForaneas,
-                    Core.Models.SqlObjectType.Trigger => DetalleDisparadores,
+                    Core.Models.SqlObjectType.Columna => DetalleColumnas,
+                    Core.Models.SqlObjectType.Indice => DetalleIndices,
+                    Core.Models.SqlObjectType.Restriccion => DetalleRestricciones,
+                    Core.Models.SqlObjectType.LlaveForanea => DetalleLlavesForaneas,
+                    Core.Models.SqlObjectType.Disparador => DetalleDisparadores,
                     _ => DetalleOtros
                 };
                 destino.Add(dif);
@@ -313,7 +313,7 @@ public sealed partial class SchemaCompareViewModel : DocumentViewModel
         sb.AppendLine($"-- Objetos incluidos: {incluidas.Count}");
         sb.AppendLine("-- Haz un respaldo del destino antes de ejecutar este script.");
 
-        var destructivos = _todas.Where(d => incluidas.Contains(d.Clave) && d.Riesgo == RiskLevel.Critical).ToList();
+        var destructivos = _todas.Where(d => incluidas.Contains(d.Clave) && d.Riesgo == RiskLevel.Destructivo).ToList();
         if (destructivos.Count > 0)
         {
             sb.AppendLine("--");
@@ -335,7 +335,7 @@ public sealed partial class SchemaCompareViewModel : DocumentViewModel
     [RelayCommand]
     private async Task CrearSnapshotAsync()
     {
-        if (_proyecto.Destino.Tipo != SchemaSourceKind.Database)
+        if (_proyecto.Destino.Tipo != SchemaSourceKind.BaseDatos)
         {
             await _dialogos.ShowMessageAsync("No aplica", "El destino ya es un archivo .dacpac.");
             return;

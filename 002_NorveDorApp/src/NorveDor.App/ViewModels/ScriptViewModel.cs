@@ -81,12 +81,12 @@ public sealed partial class ScriptViewModel : DocumentViewModel
     /// <summary>Salida de texto del script y de su ejecución (mensajes, errores, lotes…).</summary>
     public ObservableCollection<string> Salida { get; } = new();
 
-    public bool HayRiesgo => NivelRiesgo != RiskLevel.None;
+    public bool HayRiesgo => NivelRiesgo != RiskLevel.Ninguno;
 
     public string TextoRiesgo => NivelRiesgo switch
     {
-        RiskLevel.Destructive => $"{Riesgos.Count(r => r.Nivel == RiskLevel.Destructive)} cambio(s) destructivo(s) detectado(s)",
-        RiskLevel.Warning => $"{Riesgos.Count} advertencia(s)",
+        RiskLevel.Destructivo => $"{Riesgos.Count(r => r.Nivel == RiskLevel.Destructivo)} cambio(s) destructivo(s) detectado(s)",
+        RiskLevel.Advertencia => $"{Riesgos.Count} advertencia(s)",
         _ => "Sin cambios destructivos",
     };
 
@@ -352,9 +352,9 @@ public sealed class ConfirmApplyViewModel
     public required IReadOnlyList<RiskFinding> Riesgos { get; init; }
     public required RiskLevel NivelRiesgo { get; init; }
 
-    public int TotalDestructivos => Riesgos.Count(r => r.Nivel == RiskLevel.Destructive);
+    public int TotalDestructivos => Riesgos.Count(r => r.Nivel == RiskLevel.Destructivo);
 
-    public int TotalAdvertencias => Riesgos.Count(r => r.Nivel == RiskLevel.Warning);
+    public int TotalAdvertencias => Riesgos.Count(r => r.Nivel == RiskLevel.Advertencia);
 
     public bool HayDestructivos => TotalDestructivos > 0;
 

@@ -175,7 +175,7 @@ public sealed partial class SnapshotsViewModel : DocumentViewModel
         ComparisonProject proyecto = new()
         {
             Nombre = $"{Seleccionado.Nombre} vs {BaseSeleccionada}",
-            Tipo = ProjectKind.Schema,
+            Tipo = ProjectKind.Esquema,
             Origen = SchemaSource.FromDacpac(Seleccionado.RutaArchivo),
             Destino = SchemaSource.FromDatabase(_constructor.Build(ConexionSeleccionada, BaseSeleccionada), BaseSeleccionada),
         };
@@ -190,7 +190,7 @@ public sealed partial class SnapshotsViewModel : DocumentViewModel
         ComparisonProject proyecto = new()
         {
             Nombre = $"{Seleccionado.Nombre} vs {SegundoSeleccionado.Nombre}",
-            Tipo = ProjectKind.Schema,
+            Tipo = ProjectKind.Esquema,
             Origen = SchemaSource.FromDacpac(Seleccionado.RutaArchivo),
             Destino = SchemaSource.FromDacpac(SegundoSeleccionado.RutaArchivo),
         };
@@ -218,7 +218,7 @@ public sealed partial class SnapshotsViewModel : DocumentViewModel
         ComparisonProject proyecto = new()
         {
             Nombre = $"Revertir {BaseSeleccionada} a {Seleccionado.Nombre}",
-            Tipo = ProjectKind.Schema,
+            Tipo = ProjectKind.Esquema,
             Origen = SchemaSource.FromDacpac(Seleccionado.RutaArchivo),
             Destino = SchemaSource.FromDatabase(_constructor.Build(ConexionSeleccionada, BaseSeleccionada), BaseSeleccionada),
             OpcionesEsquema = SchemaComparisonOptions.Mirror(),

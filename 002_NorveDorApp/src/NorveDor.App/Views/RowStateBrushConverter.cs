@@ -28,8 +28,8 @@ public sealed class RowStateBrushConverter : IValueConverter
             {
                 DifferenceState.Igual => Igual,
                 DifferenceState.Diferente => Diferente,
-                DifferenceState.SoloOrigen => SoloOrigen,
-                DifferenceState.SoloDestino => SoloDestino,
+                DifferenceState.SoloEnOrigen => SoloOrigen,
+                DifferenceState.SoloEnDestino => SoloDestino,
                 _ => Brushes.Transparent
             }
             : Brushes.Transparent;

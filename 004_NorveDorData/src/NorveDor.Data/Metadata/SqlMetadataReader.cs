@@ -543,14 +543,14 @@ public sealed class SqlMetadataReader : IMetadataReader
     /// <summary>Tipos de <c>sys.objects</c> que agrupa cada <see cref="SqlObjectType"/>.</summary>
     private static string[] TiposSysPara(SqlObjectType tipo) => tipo switch
     {
-        SqlObjectType.Table => new[] { "U" },
-        SqlObjectType.View => new[] { "V" },
-        SqlObjectType.StoredProcedure => new[] { "P", "PC" },
-        SqlObjectType.ScalarFunction => new[] { "FN", "FS" },
-        SqlObjectType.TableValuedFunction => new[] { "IF", "TF", "FT" },
-        SqlObjectType.Trigger => new[] { "TR", "TA" },
-        SqlObjectType.Synonym => new[] { "SN" },
-        SqlObjectType.Sequence => new[] { "SO" },
+        SqlObjectType.Tabla => new[] { "U" },
+        SqlObjectType.Vista => new[] { "V" },
+        SqlObjectType.Procedimiento => new[] { "P", "PC" },
+        SqlObjectType.FuncionEscalar => new[] { "FN", "FS" },
+        SqlObjectType.FuncionTabla => new[] { "IF", "TF", "FT" },
+        SqlObjectType.Disparador => new[] { "TR", "TA" },
+        SqlObjectType.Sinonimo => new[] { "SN" },
+        SqlObjectType.Secuencia => new[] { "SO" },
         _ => Array.Empty<string>()
     };
 }

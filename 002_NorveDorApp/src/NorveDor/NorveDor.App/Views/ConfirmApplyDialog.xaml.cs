@@ -45,7 +45,7 @@ public partial class ConfirmApplyDialog : UserControl, IDialogContent
         TotalLotes = 0,
         Script = string.Empty,
         Riesgos = [],
-        NivelRiesgo = RiskLevel.Low
+        NivelRiesgo = RiskLevel.Ninguno
     }) { }
 
     public ConfirmApplyDialog(ConfirmApplyViewModel modelo)

@@ -66,7 +66,7 @@ public static class MergeJoinComparer
                 {
                     yield return new RowDifference
                     {
-                        Estado = DifferenceState.Different,
+                        Estado = DifferenceState.Diferente,
                         Llave = filaOrigen.Llave,
                         ValoresOrigen = filaOrigen.Valores,
                         ValoresDestino = filaDestino.Valores,
@@ -77,7 +77,7 @@ public static class MergeJoinComparer
                 {
                     yield return new RowDifference
                     {
-                        Estado = DifferenceState.Same,
+                        Estado = DifferenceState.Igual,
                         Llave = filaOrigen.Llave,
                         ValoresOrigen = filaOrigen.Valores,
                         ValoresDestino = filaDestino.Valores
@@ -137,21 +137,21 @@ public static class MergeJoinComparer
         {
             switch (diferencia.Estado)
             {
-                case DifferenceState.Same:
+                case DifferenceState.Igual:
                     resultado.FilasIguales++;
                     break;
-                case DifferenceState.Different:
+                case DifferenceState.Diferente:
                     resultado.FilasDistintas++;
                     break;
-                case DifferenceState.OnlyInSource:
+                case DifferenceState.SoloEnOrigen:
                     resultado.FilasSoloEnOrigen++;
                     break;
-                case DifferenceState.OnlyInTarget:
+                case DifferenceState.SoloEnDestino:
                     resultado.FilasSoloEnDestino++;
                     break;
             }
 
-            if (diferencia.Estado == DifferenceState.Same && !opciones.ConservarFilasIguales)
+            if (diferencia.Estado == DifferenceState.Igual && !opciones.ConservarFilasIguales)
                 continue;
 
             if (tope > 0 && resultado.Diferencias.Count >= tope)
@@ -169,7 +169,7 @@ public static class MergeJoinComparer
     private static RowDifference SoloEnOrigen(ComparisonRow fila) =>
         new()
         {
-            Estado = DifferenceState.OnlyInSource,
+            Estado = DifferenceState.SoloEnOrigen,
             Llave = fila.Llave,
             ValoresOrigen = fila.Valores
         };
@@ -177,7 +177,7 @@ public static class MergeJoinComparer
     private static RowDifference SoloEnDestino(ComparisonRow fila) =>
         new()
         {
-            Estado = DifferenceState.OnlyInTarget,
+            Estado = DifferenceState.SoloEnDestino,
             Llave = fila.Llave,
             ValoresDestino = fila.Valores
         };

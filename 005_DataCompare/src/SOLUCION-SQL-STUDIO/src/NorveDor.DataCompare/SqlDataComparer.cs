@@ -203,7 +203,7 @@ public sealed class SqlDataComparer : IDataComparer
             {
                 switch (diferencia.Estado)
                 {
-                    case DifferenceState.Identica:
+                    case DifferenceState.Igual:
                         resultado.FilasIguales++;
                         if (!opciones.ConservarFilasIguales)
                         {
@@ -217,7 +217,7 @@ public sealed class SqlDataComparer : IDataComparer
                     case DifferenceState.SoloEnDestino:
                         resultado.FilasSoloEnDestino++;
                         break;
-                    case DifferenceState.Distinta:
+                    case DifferenceState.Diferente:
                         resultado.FilasDistintas++;
                         break;
                 }
