@@ -58,7 +58,7 @@ public class LibreriasTests
         SqlColumn Col(string nombre, string tipo, int? pk = null) => new() { Nombre = nombre, TipoDato = tipo, PosicionLlavePrimaria = pk };
         var tabla = new SqlTableInfo { Esquema = "dbo", Nombre = "Clientes", Columnas = [Col("Id", "int", 1), Col("Nombre", "nvarchar")] };
         var config = TableMatcher.Build(tabla, tabla);
-        var opciones = new DataCompareOptions();
+        var opciones = new DataCompareOptions { GenerarDelete = true };
 
         var origen = new InMemoryRowSource(["Id"], ["Nombre"], [new([1], ["Ana"]), new([2], ["Luis"]), new([3], ["O'Neil"])]);
         var destino = new InMemoryRowSource(["Id"], ["Nombre"], [new([1], ["Ana"]), new([2], ["Luisa"]), new([4], ["Eva"])]);
@@ -95,7 +95,7 @@ public class LibreriasTests
         var repositorio = new JsonConnectionRepository(rutas, new DpapiPasswordProtector());
         var conexion = new SavedConnection { Nombre = "ERP", Servidor = "srv", Autenticacion = AuthenticationType.SqlServer, Usuario = "sa" };
         await repositorio.SaveAsync(conexion, "secreta");
-        var leida = Assert.Single((await repositorio.GetAllAsync()).Where(c => c.Id == conexion.Id));
+        var leida = Assert.Single(await repositorio.GetAllAsync(), c => c.Id == conexion.Id);
         Assert.Equal("srv", leida.Servidor);
         Assert.DoesNotContain("secreta", await File.ReadAllTextAsync(rutas.ArchivoConexiones));
 
@@ -105,7 +105,7 @@ public class LibreriasTests
         await almacen.SaveAsync(proyecto, ruta);
         var cargado = await almacen.LoadAsync(ruta);
         Assert.Equal((ProjectKind.Datos, "Ventas", ruta), (cargado!.Tipo, cargado.Origen.BaseDatos, cargado.RutaArchivo));
-        var reciente = Assert.Single((await almacen.GetRecentAsync()).Where(p => p.Id == proyecto.Id));
+        var reciente = Assert.Single(await almacen.GetRecentAsync(), p => p.Id == proyecto.Id);
         Assert.Equal("srv1", reciente.OrigenServidor);
         await almacen.RemoveRecentAsync(proyecto.Id);
         Assert.DoesNotContain(await almacen.GetRecentAsync(), p => p.Id == proyecto.Id);
