@@ -64,7 +64,7 @@ public sealed class DialogService(IDialogHost host) : IDialogService
         {
             Title = titulo,
             SuggestedFileName = nombreSugerido,
-            DefaultExtension = Path.GetExtension(nombreSugerido),
+            DefaultExtension = Path.GetExtension(nombreSugerido).TrimStart('.'),
             FileTypeChoices = filtros,
             ShowOverwritePrompt = true,
         }).ConfigureAwait(true);

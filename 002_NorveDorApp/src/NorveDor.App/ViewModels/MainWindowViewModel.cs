@@ -164,7 +164,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         Func<IProgress<OperationProgress>, CancellationToken, Task<SchemaDeployResult>>? desplegador = null)
     {
         // issue 6: ScriptViewModel creado desde los servicios, cargado con Cargar(...) y abierto.
-        throw new NotImplementedException("La pantalla de script llega con el issue 6.");
     }
 
     /// <summary>Carga un <c>.ossproj</c>, lo registra como reciente y abre su editor o, con
