@@ -228,10 +228,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     [RelayCommand]
-    private void AbrirComparacionMultiTenant()
-    {
-        // issue 8: AbrirUnico<MultiTenantViewModel>().
-    }
+    private void AbrirComparacionMultiTenant() => AbrirUnico<MultiTenantViewModel>();
 
     [RelayCommand]
     private void AbrirPreferencias() => AbrirUnico<SettingsViewModel>();
