@@ -213,10 +213,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         AbrirDocumento(ActivatorUtilities.CreateInstance<QueryEditorViewModel>(_servicios, this));
 
     [RelayCommand]
-    private void AbrirConexiones()
-    {
-        // issue 9: AbrirUnico<ConnectionsViewModel>().
-    }
+    private void AbrirConexiones() => AbrirUnico<ConnectionsViewModel>();
 
     [RelayCommand]
     private void AbrirExplorador() => AbrirUnico<ObjectExplorerViewModel>();
