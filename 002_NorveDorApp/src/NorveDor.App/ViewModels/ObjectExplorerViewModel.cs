@@ -227,6 +227,11 @@ public sealed partial class ObjectExplorerViewModel : DocumentViewModel
         Script = "SELECT TOP (100) *\nFROM "
                  + SqlIdentifier.QuoteTwoPart(nodo.Esquema, nodo.Nombre) + ";";
 
+        // La consulta se abre también en un editor nuevo, lista para ejecutar.
+        _principal.NuevaConsultaCommand.Execute(null);
+        if (_principal.DocumentoActivo is QueryEditorViewModel consulta)
+            consulta.Consulta = Script;
+
         await Task.CompletedTask.ConfigureAwait(true);
     }
 }
