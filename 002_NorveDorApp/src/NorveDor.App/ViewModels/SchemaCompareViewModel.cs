@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using NorveDor.Core.Abstractions;
 using NorveDor.Core.Comparison;
+using NorveDor.Core.Models;
 using NorveDor.Core.Projects;
 using NorveDor.Core.Security;
 using NorveDor.Core.Utils;

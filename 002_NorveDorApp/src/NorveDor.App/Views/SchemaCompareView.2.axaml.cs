@@ -17,8 +17,6 @@ namespace NorveDor.App.Views;
 /// </summary>
 public partial class SchemaCompareView : UserControl
 {
-    public SchemaCompareView() => InitializeComponent();
-
     private void InitializeComponent()
     {
         Resources.Add("PlantillaDetalle", CreateDetailTemplate());
@@ -42,16 +40,16 @@ public partial class SchemaCompareView : UserControl
         actions.Children.Add(script);
 
         var refresh = new Button { Content = IconLabel("🔄", "Refrescar") };
-        refresh.Bind(Button.CommandProperty, new Binding("RefrescarCommand"));
+        refresh.Bind(Button.CommandProperty, new Binding("CompararCommand"));
         refresh.Bind(Button.IsEnabledProperty, new Binding("NoEstaOcupado"));
         actions.Children.Add(refresh);
 
         var snapshot = new Button { Content = IconLabel("🗃\uFE0F", "Snapshot") };
-        snapshot.Bind(Button.CommandProperty, new Binding("GuardarSnapshotCommand"));
+        snapshot.Bind(Button.CommandProperty, new Binding("CrearSnapshotCommand"));
         actions.Children.Add(snapshot);
 
         var report = new Button { Content = "Reporte" };
-        report.Bind(Button.CommandProperty, new Binding("GenerarReporteCommand"));
+        report.Bind(Button.CommandProperty, new Binding("ExportarReporteCommand"));
         report.Bind(Button.IsEnabledProperty, new Binding("HayResultado"));
         actions.Children.Add(report);
 
@@ -88,16 +86,16 @@ public partial class SchemaCompareView : UserControl
         Grid.SetColumn(filters, 2);
 
         var search = new TextBox { Width = 220, Watermark = "Buscar objeto…" };
-        search.Bind(TextBox.TextProperty, new Binding("TextoFiltro"));
+        search.Bind(TextBox.TextProperty, new Binding("Filtro"));
         filters.Children.Add(search);
 
-        filters.Children.Add(Pill("ColorSoloOrigen", "Solo en origen: hay que crearlos en el destino", "Resumen.SoloOrigen", "→ {0}"));
+        filters.Children.Add(Pill("ColorSoloOrigen", "Solo en origen: hay que crearlos en el destino", "Resumen.SoloEnOrigen", "→ {0}"));
         filters.Children.Add(Pill("ColorDiferente", "Diferentes", "Resumen.Diferentes", "≠ {0}"));
-        filters.Children.Add(Pill("ColorSoloDestino", "Solo en destino: sobran en el destino", "Resumen.SoloDestino", "← {0}"));
+        filters.Children.Add(Pill("ColorSoloDestino", "Solo en destino: sobran en el destino", "Resumen.SoloEnDestino", "← {0}"));
         filters.Children.Add(Pill("ColorIgual", "Iguales", "Resumen.Iguales", "= {0}"));
 
         var marked = new TextBlock { VerticalAlignment = VerticalAlignment.Center, FontSize = 12, Opacity = 0.8 };
-        marked.Bind(TextBlock.TextProperty, new Binding("ResumenMarcados"));
+        marked.Bind(TextBlock.TextProperty, new Binding("TextoSeleccion"));
         filters.Children.Add(marked);
 
         var toolbar = new Border
@@ -149,9 +147,9 @@ public partial class SchemaCompareView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(visibility, 6);
-        visibility.Children.Add(FilterCheck("Solo origen", "MostrarSoloOrigen"));
+        visibility.Children.Add(FilterCheck("Solo origen", "MostrarSoloEnOrigen"));
         visibility.Children.Add(FilterCheck("Diferentes", "MostrarDiferentes"));
-        visibility.Children.Add(FilterCheck("Solo destino", "MostrarSoloDestino"));
+        visibility.Children.Add(FilterCheck("Solo destino", "MostrarSoloEnDestino"));
         visibility.Children.Add(FilterCheck("Iguales", "MostrarIguales"));
 
         var header = new Border
@@ -178,8 +176,8 @@ public partial class SchemaCompareView : UserControl
             CanUserResizeColumns = true,
             HeadersVisibility = DataGridHeadersVisibility.Column
         };
-        grid.Bind(DataGrid.ItemsSourceProperty, new Binding("Filas"));
-        grid.Bind(DataGrid.SelectedItemProperty, new Binding("FilaSeleccionada"));
+        grid.Bind(DataGrid.ItemsSourceProperty, new Binding("Renglones"));
+        grid.Bind(DataGrid.SelectedItemProperty, new Binding("RenglonSeleccionado"));
 
         grid.Columns.Add(new DataGridTemplateColumn
         {
@@ -228,15 +226,15 @@ public partial class SchemaCompareView : UserControl
         Grid.SetRow(tabs, 2);
 
         var diff = new DiffViewer { TituloOrigen = "Origen", TituloDestino = "Destino" };
-        diff.Bind(DiffViewer.TextoOrigenProperty, new Binding("SqlOrigen"));
-        diff.Bind(DiffViewer.TextoDestinoProperty, new Binding("SqlDestino"));
+        diff.Bind(DiffViewer.TextoOrigenProperty, new Binding("ScriptOrigen"));
+        diff.Bind(DiffViewer.TextoDestinoProperty, new Binding("ScriptDestino"));
         tabs.Items.Add(new TabItem { Header = "SQL", Content = diff });
 
         tabs.Items.Add(DetailTab("TituloColumnas", "DetalleColumnas"));
         tabs.Items.Add(DetailTab("TituloIndices", "DetalleIndices"));
-        tabs.Items.Add(DetailTab("TituloClaves", "DetalleClaves"));
+        tabs.Items.Add(DetailTab("TituloLlavesForaneas", "DetalleLlavesForaneas"));
         tabs.Items.Add(DetailTab("TituloRestricciones", "DetalleRestricciones"));
-        tabs.Items.Add(DetailTab("TituloTriggers", "DetalleTriggers"));
+        tabs.Items.Add(DetailTab("TituloDisparadores", "DetalleDisparadores"));
 
         tabs.Items.Add(new TabItem { Header = "Propiedades", Content = BuildPropertiesPanel() });
 
@@ -248,6 +246,20 @@ public partial class SchemaCompareView : UserControl
         Grid.SetRow(body, 2);
         return body;
     }
+
+    // Las celdas y el detalle se arman con los constructores de las otras partes de la vista.
+    private IDataTemplate CreateDetailTemplate() => CrearPlantillaDiferencias();
+
+    private IDataTemplate CreateKindCellTemplate() => CrearPlantillaCabecera();
+
+    private IDataTemplate CreateDirectionCellTemplate() =>
+        new FuncDataTemplate(_ => true, (_, _) => BuildDifferenceSymbolCell());
+
+    private IDataTemplate CreateIncludeCellTemplate() =>
+        new FuncDataTemplate(_ => true, (_, _) => BuildSelectionCell());
+
+    private IDataTemplate CreateRiskCellTemplate() =>
+        new FuncDataTemplate(_ => true, (_, _) => BuildStatusCell());
 
     private TabItem DetailTab(string headerPath, string contentPath)
     {
@@ -267,17 +279,17 @@ public partial class SchemaCompareView : UserControl
 
         var subtitle = new TextBlock();
         subtitle.Classes.Add("subtitulo");
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Diferencia.Descripcion"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Tipo"));
 
         var state = new TextBlock();
         state.Bind(TextBlock.TextProperty, new Binding("Diferencia.Estado") { Converter = AppConverter("EnumATexto") });
 
         var error = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        error.Bind(TextBlock.TextProperty, new Binding("Diferencia.Error"));
+        error.Bind(TextBlock.TextProperty, new Binding("Diferencia.MotivoRiesgo"));
         error.Classes.Add("error");
 
         var panel = new StackPanel { Spacing = 6, Children = { title, subtitle, state, error } };
-        panel.Bind(StyledElement.DataContextProperty, new Binding("FilaSeleccionada"));
+        panel.Bind(StyledElement.DataContextProperty, new Binding("RenglonSeleccionado"));
 
         return new ScrollViewer { Padding = new Thickness(12), Content = panel };
     }

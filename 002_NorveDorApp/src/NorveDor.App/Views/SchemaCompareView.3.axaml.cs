@@ -12,8 +12,6 @@ namespace NorveDor.App.Views;
 
 public partial class SchemaCompareView : UserControl
 {
-    public SchemaCompareView() => InitializeComponent();
-
     private IDataTemplate CrearPlantillaDiferencias() =>
         new FuncDataTemplate(_ => true, (_, _) => CrearTablaDiferencias());
 
@@ -95,12 +93,12 @@ public partial class SchemaCompareView : UserControl
     private Control CrearCabecera()
     {
         var titulo = new TextBlock { FontWeight = FontWeight.SemiBold };
-        titulo.Bind(TextBlock.TextProperty, new Binding("Titulo"));
-        titulo.Bind(Visual.IsVisibleProperty, new Binding("EsEncabezado"));
+        titulo.Bind(TextBlock.TextProperty, new Binding("TextoGrupo"));
+        titulo.Bind(Visual.IsVisibleProperty, new Binding("EsGrupo"));
 
         var descripcion = new TextBlock();
-        descripcion.Bind(TextBlock.TextProperty, new Binding("Descripcion"));
-        descripcion.Bind(Visual.IsVisibleProperty, new Binding("!EsEncabezado"));
+        descripcion.Bind(TextBlock.TextProperty, new Binding("Tipo"));
+        descripcion.Bind(Visual.IsVisibleProperty, new Binding("!EsGrupo"));
 
         return new Grid
         {

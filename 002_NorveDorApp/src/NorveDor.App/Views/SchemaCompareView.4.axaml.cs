@@ -12,8 +12,6 @@ namespace NorveDor.App.Views;
 
 public partial class SchemaCompareView : UserControl
 {
-    public SchemaCompareView() => InitializeComponent();
-
     private IValueConverter? FindConverter(string key) =>
         this.TryFindResource(key, out var resource) ? resource as IValueConverter : null;
 
@@ -27,8 +25,8 @@ public partial class SchemaCompareView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         symbol.Bind(TextBlock.TextProperty, new Binding("Simbolo"));
-        symbol.Bind(ToolTip.TipProperty, new Binding("Tipo") { Converter = FindConverter("EnumATexto") });
-        symbol.Bind(TextBlock.ForegroundProperty, new Binding("Tipo") { Converter = FindConverter("HexAPincel") });
+        symbol.Bind(ToolTip.TipProperty, new Binding("Estado") { Converter = FindConverter("EnumATexto") });
+        symbol.Bind(TextBlock.ForegroundProperty, new Binding("Estado") { Converter = FindConverter("HexAPincel") });
         return symbol;
     }
 
@@ -39,8 +37,8 @@ public partial class SchemaCompareView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        check.Bind(CheckBox.IsCheckedProperty, new Binding("Seleccionado"));
-        check.Bind(Visual.IsVisibleProperty, new Binding("EsSeleccionable"));
+        check.Bind(CheckBox.IsCheckedProperty, new Binding("Incluido"));
+        check.Bind(Visual.IsVisibleProperty, new Binding("SePuedeMarcar"));
         return check;
     }
 
@@ -53,14 +51,14 @@ public partial class SchemaCompareView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(6, 0, 6, 0)
         };
-        panel.Bind(Visual.IsVisibleProperty, new Binding("MostrarEstado"));
+        panel.Bind(Visual.IsVisibleProperty, new Binding("TieneRiesgo"));
 
         var pill = new Border();
         pill.Classes.Add("pastilla");
-        pill.Bind(Border.BackgroundProperty, new Binding("Estado") { Converter = FindConverter("HexAPincel") });
+        pill.Bind(Border.BackgroundProperty, new Binding("Riesgo") { Converter = FindConverter("HexAPincel") });
 
         var pillText = new TextBlock();
-        pillText.Bind(TextBlock.TextProperty, new Binding("Estado") { Converter = FindConverter("EnumATexto") });
+        pillText.Bind(TextBlock.TextProperty, new Binding("Riesgo") { Converter = FindConverter("EnumATexto") });
         pill.Child = pillText;
         panel.Children.Add(pill);
 
@@ -71,7 +69,7 @@ public partial class SchemaCompareView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis,
             VerticalAlignment = VerticalAlignment.Center
         };
-        detail.Bind(TextBlock.TextProperty, new Binding("Detalle"));
+        detail.Bind(TextBlock.TextProperty, new Binding("MotivoRiesgo"));
         panel.Children.Add(detail);
 
         return panel;

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using NorveDor.App.ViewModels;
-using NorveDor.DataCompare.Models;
 
 namespace NorveDor.App.Views;
 
