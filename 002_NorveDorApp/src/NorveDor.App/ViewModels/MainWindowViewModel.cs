@@ -163,7 +163,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         string? baseDatosDestino,
         Func<IProgress<OperationProgress>, CancellationToken, Task<SchemaDeployResult>>? desplegador = null)
     {
-        // issue 6: ScriptViewModel creado desde los servicios, cargado con Cargar(...) y abierto.
+        var documento = ActivatorUtilities.CreateInstance<ScriptViewModel>(_servicios, this);
+        documento.Cargar(script, descripcionOrigen, descripcionDestino, cadenaConexionDestino, baseDatosDestino, desplegador);
+        AbrirDocumento(documento);
     }
 
     /// <summary>Carga un <c>.ossproj</c>, lo registra como reciente y abre su editor o, con

@@ -37,9 +37,9 @@ public sealed partial class ScriptViewModel : DocumentViewModel
     // ------------------------------------------------------------
     // Estado del destino, para poder aplicar.
     // ------------------------------------------------------------
-    private string _cadenaConexionDestino;
-    private string _baseDatosDestino;
-    private Func<IProgress<OperationProgress>, CancellationToken, Task<SchemaDeployResult>> _desplegador;
+    private string? _cadenaConexionDestino;
+    private string? _baseDatosDestino;
+    private Func<IProgress<OperationProgress>, CancellationToken, Task<SchemaDeployResult>>? _desplegador;
 
     public ScriptViewModel(
         MainWindowViewModel principal,
@@ -115,8 +115,8 @@ public sealed partial class ScriptViewModel : DocumentViewModel
         string script,
         string descripcionOrigen,
         string descripcionDestino,
-        string cadenaConexionDestino,
-        string baseDatosDestino,
+        string? cadenaConexionDestino,
+        string? baseDatosDestino,
         Func<IProgress<OperationProgress>, CancellationToken, Task<SchemaDeployResult>>? desplegador = null)
     {
         Script = script;
@@ -257,7 +257,7 @@ public sealed partial class ScriptViewModel : DocumentViewModel
                 ruta,
                 "Respaldo automático de " + _baseDatosDestino,
                 "Tomado antes de aplicar un script de sincronización.",
-                esAutomatico: true,
+                esRespaldoAutomatico: true,
                 progreso: progreso,
                 ct: ct).ConfigureAwait(true);
 
@@ -282,7 +282,7 @@ public sealed partial class ScriptViewModel : DocumentViewModel
                 _cadenaConexionDestino!,
                 Script,
                 usarTransaccion: usarTransaccion,
-                commandTimeoutSegundos: 0,
+                tiempoEsperaComando: 0,
                 progreso: progreso,
                 ct: ct).ConfigureAwait(true);
 
