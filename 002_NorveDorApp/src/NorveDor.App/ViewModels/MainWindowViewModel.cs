@@ -221,10 +221,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private void AbrirExplorador() => AbrirUnico<ObjectExplorerViewModel>();
 
     [RelayCommand]
-    private void AbrirSnapshots()
-    {
-        // issue 8: AbrirUnico<SnapshotsViewModel>().
-    }
+    private void AbrirSnapshots() => AbrirUnico<SnapshotsViewModel>();
 
     [RelayCommand]
     private void AbrirComparacionMultiTenant() => AbrirUnico<MultiTenantViewModel>();

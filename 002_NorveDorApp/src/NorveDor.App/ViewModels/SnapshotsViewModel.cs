@@ -96,13 +96,17 @@ public sealed partial class SnapshotsViewModel : DocumentViewModel
     [RelayCommand]
     private async Task RecargarAsync()
     {
-        await EjecutarAsync("Leyendo la biblioteca", async (_, ct) =>
-        {
-            IReadOnlyList<Snapshot> lista = await _snapshots.GetLibraryAsync(ct).ConfigureAwait(true);
-            _todos.Clear();
-            _todos.AddRange(lista);
-            AplicarFiltro();
-        }).ConfigureAwait(true);
+        await EjecutarAsync("Leyendo la biblioteca", (_, ct) => LeerBibliotecaAsync(ct)).ConfigureAwait(true);
+    }
+
+    /// <summary>Lee la biblioteca y la muestra con el filtro actual (dentro de la operación en curso,
+    /// para no borrar su mensaje).</summary>
+    private async Task LeerBibliotecaAsync(CancellationToken ct)
+    {
+        IReadOnlyList<Snapshot> lista = await _snapshots.GetLibraryAsync(ct).ConfigureAwait(true);
+        _todos.Clear();
+        _todos.AddRange(lista);
+        AplicarFiltro();
     }
 
     partial void OnFiltroChanged(string value) => AplicarFiltro();
@@ -135,8 +139,8 @@ public sealed partial class SnapshotsViewModel : DocumentViewModel
                 string.IsNullOrWhiteSpace(NotaNueva) ? null : NotaNueva, false, progreso, ct).ConfigureAwait(true);
             NombreNuevo = string.Empty; NotaNueva = string.Empty;
             MensajeExito = $"Snapshot creado: {creado.TamanoLegible}";
+            await LeerBibliotecaAsync(ct).ConfigureAwait(true);
         }).ConfigureAwait(true);
-        await RecargarAsync().ConfigureAwait(true);
     }
 
     [RelayCommand]
@@ -150,8 +154,8 @@ public sealed partial class SnapshotsViewModel : DocumentViewModel
             Snapshot metadatos = await _snapshots.ReadMetadataAsync(ruta, ct).ConfigureAwait(true);
             await _snapshots.SaveToLibraryAsync(metadatos, ct).ConfigureAwait(true);
             MensajeExito = $"Snapshot agregado: {metadatos.Nombre}";
+            await LeerBibliotecaAsync(ct).ConfigureAwait(true);
         }).ConfigureAwait(true);
-        await RecargarAsync().ConfigureAwait(true);
     }
 
     [RelayCommand]
@@ -162,7 +166,7 @@ public sealed partial class SnapshotsViewModel : DocumentViewModel
             $"¿Quitar '{Seleccionado.Nombre}' de la biblioteca?\n\n" +
             "Si el archivo está dentro de la carpeta de snapshots de la aplicación, también se borrará del disco.",
             "Eliminar").ConfigureAwait(true)) return;
-        await _snapshots.RemoveFromLibraryAsync(Seleccionado.Id, deleteFile: true).ConfigureAwait(true);
+        await _snapshots.RemoveFromLibraryAsync(Seleccionado.Id, borrarArchivo: true).ConfigureAwait(true);
         await RecargarAsync().ConfigureAwait(true);
         Seleccionado = null;
     }
