@@ -116,7 +116,7 @@ internal static class ComandoMulti
         return comando;
     }
 
-    private static async Task<int> EjecutarAsync(
+    internal static async Task<int> EjecutarAsync(
         string maestraTexto,
         string? servidorTexto,
         string? rutaLista,

@@ -77,7 +77,7 @@ internal static class ComandoSnapshot
         return comando;
     }
 
-    private static async Task<int> EjecutarAsync(
+    internal static async Task<int> EjecutarAsync(
         AppPaths rutas,
         string cadenaConexion,
         string rutaSalida,
