@@ -96,6 +96,7 @@ public sealed class MultiTenantSnapshotsTests
         Assert.Equal(DifferenceState.SoloEnDestino, facturas.Estado);
     }
 
+    /// <summary>DacFx reintenta la conexión unos minutos antes de rendirse: esta prueba es lenta.</summary>
     [Fact]
     public async Task MultiTenant_con_maestra_dacpac_muestra_en_la_matriz_las_bases_inalcanzables_como_error()
     {
@@ -126,7 +127,7 @@ public sealed class MultiTenantSnapshotsTests
         Assert.All(multi.Resultados, r =>
         {
             Assert.Equal(TenantState.Error, r.Estado);
-            Assert.Contains("error occurred while establishing a connection to SQL Server", r.Error);
+            Assert.Contains(SinServidor.Mensaje.Value, r.Error);
         });
     }
 
