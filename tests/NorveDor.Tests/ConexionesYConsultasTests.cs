@@ -22,7 +22,7 @@ public sealed class ConexionesYConsultasTests
         new SqlConnectionStringBuilder(Dacpacs.ServidorInalcanzable).DataSource;
 
     private static ServiceProvider Servicios(string? rutaArchivo = null) =>
-        ServiciosApp.Construir(new EscritorioConRespuestas(rutaArchivo));
+        ServiciosApp.Construir(new EscritorioConDialogos(new Respuestas(rutaArchivo)));
 
     private static SavedConnection Inalcanzable() => new()
     {
@@ -149,19 +149,6 @@ public sealed class ConexionesYConsultasTests
     }
 
     /// <summary>El módulo de escritorio con los selectores de archivo contestados por la prueba.</summary>
-    private sealed class EscritorioConRespuestas(string? rutaArchivo) : IPlatformModule
-    {
-        private readonly PlataformaEscritorio _escritorio = new();
-
-        public PlatformCapabilities Capacidades => _escritorio.Capacidades;
-
-        public void Registrar(IServiceCollection servicios)
-        {
-            _escritorio.Registrar(servicios);
-            servicios.AddSingleton<IDialogService>(new Respuestas(rutaArchivo));
-        }
-    }
-
     private sealed class Respuestas(string? rutaArchivo) : IDialogService
     {
         public Task ShowMessageAsync(string titulo, string mensaje) => Task.CompletedTask;

@@ -130,34 +130,4 @@ public sealed class MultiTenantSnapshotsTests
             Assert.Contains(SinServidor.Mensaje.Value, r.Error);
         });
     }
-
-    /// <summary>El módulo de escritorio de la aplicación con los diálogos de la prueba en lugar de ventanas.</summary>
-    private sealed class EscritorioConDialogos(IDialogService dialogos) : IPlatformModule
-    {
-        private readonly PlataformaEscritorio _escritorio = new();
-
-        public PlatformCapabilities Capacidades => _escritorio.Capacidades;
-
-        public void Registrar(IServiceCollection servicios)
-        {
-            _escritorio.Registrar(servicios);
-            servicios.AddSingleton(dialogos);
-        }
-    }
-
-    /// <summary>Responde los selectores de archivo con las rutas en cola y acepta las confirmaciones.</summary>
-    private sealed class DialogosPrueba : IDialogService
-    {
-        public Queue<string> Archivos { get; } = new();
-
-        public Task ShowMessageAsync(string titulo, string mensaje) => Task.CompletedTask;
-        public Task ShowErrorAsync(string titulo, string mensaje) => Task.CompletedTask;
-        public Task<bool> ConfirmAsync(string titulo, string mensaje, string textoAceptar) => Task.FromResult(true);
-        public Task<string?> OpenFileAsync(string titulo, params FilePickerFileType[] filtros) =>
-            Task.FromResult<string?>(Archivos.Dequeue());
-        public Task<string?> SaveFileAsync(string titulo, string nombreSugerido, params FilePickerFileType[] filtros) =>
-            Task.FromResult<string?>(Archivos.Dequeue());
-        public Task<bool> CopyTextAsync(string texto) => Task.FromResult(true);
-        public Task<T> ShowDialogAsync<T>(Control contenido) => throw new NotSupportedException();
-    }
 }

@@ -44,19 +44,6 @@ public sealed class PantallaEsquemaTests
         public Task<T> ShowDialogAsync<T>(Control contenido) { Mostrados.Add(contenido); return Task.FromResult(default(T)!); }
     }
 
-    /// <summary>El módulo de escritorio, con los diálogos de la prueba registrados después de los suyos.</summary>
-    private sealed class EscritorioConDialogos(Dialogos dialogos) : IPlatformModule
-    {
-        private readonly PlataformaEscritorio _escritorio = new();
-        public PlatformCapabilities Capacidades => _escritorio.Capacidades;
-
-        public void Registrar(IServiceCollection servicios)
-        {
-            _escritorio.Registrar(servicios);
-            servicios.AddSingleton<IDialogService>(dialogos);
-        }
-    }
-
     private static async Task<(SchemaCompareViewModel Vm, ComparisonProject Proyecto, MainWindowViewModel Principal)> CompararAsync(
         IServiceProvider servicios)
     {

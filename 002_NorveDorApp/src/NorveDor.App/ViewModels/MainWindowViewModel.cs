@@ -181,7 +181,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         await _proyectos.RegisterRecentAsync(proyecto).ConfigureAwait(true);
 
-        // issue 5: ProjectEditorViewModel con Cargar(proyecto): abierto, o con ejecutar su comparación.
+        var editor = ActivatorUtilities.CreateInstance<ProjectEditorViewModel>(_servicios, this);
+        editor.Cargar(proyecto);
+        if (ejecutar)
+            await editor.EjecutarCommand.ExecuteAsync(null).ConfigureAwait(true);
+        else
+            AbrirDocumento(editor);
     }
 
     partial void OnDocumentoActivoChanged(DocumentViewModel? value)
@@ -195,7 +200,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     [RelayCommand]
     private void NuevoProyecto()
     {
-        // issue 5: un ProjectEditorViewModel nuevo con CargarNuevo(), abierto.
+        var editor = ActivatorUtilities.CreateInstance<ProjectEditorViewModel>(_servicios, this);
+        editor.CargarNuevo();
+        AbrirDocumento(editor);
     }
 
     [RelayCommand]

@@ -8,7 +8,6 @@ using NorveDor.Core.Abstractions;
 using NorveDor.Core.DataComparison;
 using NorveDor.Core.Projects;
 using NorveDor.Core.Progress;
-using NorveDor.Core.Schema;
 using NorveDor.Core.Utils;
 
 namespace NorveDor.App.ViewModels;

@@ -28,8 +28,8 @@ public partial class ProjectEditorView : UserControl
         };
 
         var check = new CheckBox();
-        check.Bind(ToggleButton.IsCheckedProperty, new Binding("ValorBool"));
-        check.Bind(IsVisibleProperty, new Binding("EsBool"));
+        check.Bind(ToggleButton.IsCheckedProperty, new Binding("ValorBooleano"));
+        check.Bind(IsVisibleProperty, new Binding("EsBooleana"));
         grid.Children.Add(check);
 
         var numero = new NumericUpDown
@@ -39,12 +39,12 @@ public partial class ProjectEditorView : UserControl
             Maximum = int.MaxValue,
             FormatString = "0"
         };
-        numero.Bind(NumericUpDown.ValueProperty, new Binding("ValorNumero"));
-        numero.Bind(IsVisibleProperty, new Binding("EsNumero"));
+        numero.Bind(NumericUpDown.ValueProperty, new Binding("ValorNumerico"));
+        numero.Bind(IsVisibleProperty, new Binding("EsNumerica"));
         grid.Children.Add(numero);
 
         var texto = new TextBox();
-        texto.Bind(TextBox.TextProperty, new Binding("ValorTexto"));
+        texto.Bind(TextBox.TextProperty, new Binding("ValorCadena"));
         texto.Bind(IsVisibleProperty, new Binding("EsTexto"));
         grid.Children.Add(texto);
 

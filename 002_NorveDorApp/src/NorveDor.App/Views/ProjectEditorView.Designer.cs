@@ -123,5 +123,16 @@ public partial class ProjectEditorView : UserControl
 
             return panel;
         }
+
+        /// <summary>La plantilla de cada modo de autenticación del combo: su nombre.</summary>
+        public static object Build_4(System.IServiceProvider b)
+        {
+            var texto = new TextBlock();
+            texto.Bind(TextBlock.TextProperty, new Binding());
+            return texto;
+        }
     }
+
+    private static FuncDataTemplate<object> CrearPlantillaAutenticacion() =>
+        new((_, _) => (Control)XamlClosure_10.Build_4(null!));
 }
