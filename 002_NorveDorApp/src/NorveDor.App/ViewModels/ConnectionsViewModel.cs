@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using NorveDor.App.Services;
 using NorveDor.Core.Abstractions;
 using NorveDor.Core.Models;
+using NorveDor.Data.Connections;
 
 namespace NorveDor.App.ViewModels;
 
@@ -181,12 +182,12 @@ public sealed partial class ConnectionsViewModel : DocumentViewModel
     [RelayCommand]
     private async Task ProbarConexionAsync()
     {
-        var conexion = DesdeFormulario();
-        if (!string.IsNullOrEmpty(Contrasena)) conexion.ContrasenaProtegida = _protector.Protect(Contrasena);
+        string cadena = _constructor.Build(DesdeFormulario());
+        if (EsAutenticacionSql && !string.IsNullOrEmpty(Contrasena)) cadena = SqlConnectionStringBuilderService.WithPassword(cadena, Contrasena);
 
         await EjecutarAsync("Probando la conexión", async (_, ct) =>
         {
-            var prueba = await _metadatos.TestConnectionAsync(_constructor.Build(conexion), ct).ConfigureAwait(true);
+            var prueba = await _metadatos.TestConnectionAsync(cadena, ct).ConfigureAwait(true);
             if (prueba.Exito) MensajeExito = $"{prueba.Mensaje} {prueba.VersionServidor}";
             else MensajeError = prueba.Mensaje;
         }).ConfigureAwait(true);

@@ -4,6 +4,7 @@ using Microsoft.Data.SqlClient;
 using NorveDor.Core.Abstractions;
 using NorveDor.Core.Comparison;
 using NorveDor.Core.Models;
+using NorveDor.Data.Connections;
 
 namespace NorveDor.App.ViewModels;
 
@@ -52,9 +53,7 @@ public sealed partial class EndpointViewModel : ObservableObject
 
     public bool EsDacpac => !string.IsNullOrWhiteSpace(RutaDacpac);
 
-    public string Descripcion => EsDacpac
-        ? Path.GetFileName(RutaDacpac!)
-        : string.IsNullOrWhiteSpace(BaseDatos) ? Servidor : $"{Servidor} · {BaseDatos}";
+    public string Descripcion => EsDacpac ? Path.GetFileName(RutaDacpac!) : AConexion().Descripcion;
 
     /// <summary>Pasa un origen guardado al panel.</summary>
     public void Cargar(SchemaSource fuente)
@@ -83,18 +82,19 @@ public sealed partial class EndpointViewModel : ObservableObject
     /// <summary>La cadena de conexión al servidor y la base del panel, con la contraseña escrita.</summary>
     public string ConstruirCadena()
     {
-        var conexion = new SavedConnection
-        {
-            Servidor = Servidor,
-            Autenticacion = Autenticacion,
-            Usuario = Usuario,
-            TrustServerCertificate = ConfiarCertificado
-        };
-        var cadena = new SqlConnectionStringBuilder(_constructor.Build(conexion, BaseDatos));
-        if (UsaAutenticacionSql)
-            cadena.Password = Contrasena ?? string.Empty;
-        return cadena.ConnectionString;
+        string cadena = _constructor.Build(AConexion());
+        return UsaAutenticacionSql ? SqlConnectionStringBuilderService.WithPassword(cadena, Contrasena ?? string.Empty) : cadena;
     }
+
+    /// <summary>El servidor y la base del panel como conexión, sin contraseña.</summary>
+    private SavedConnection AConexion() => new()
+    {
+        Servidor = Servidor,
+        BaseDatos = BaseDatos,
+        Autenticacion = Autenticacion,
+        Usuario = Usuario,
+        TrustServerCertificate = ConfiarCertificado
+    };
 
     /// <summary>Prueba la conexión y, si responde, lee sus bases.</summary>
     public async Task ProbarAsync(CancellationToken ct)

@@ -61,6 +61,13 @@ public sealed class SqlConnectionStringBuilderService : IConnectionStringBuilder
         return b.ConnectionString;
     }
 
+    /// <summary>
+    /// Devuelve la cadena de conexión con la contraseña <paramref name="contrasena"/>: la que se escribe en
+    /// un formulario, que sin DPAPI no puede pasar por <see cref="Build"/>.
+    /// </summary>
+    public static string WithPassword(string cadenaConexion, string contrasena) =>
+        new SqlConnectionStringBuilder(cadenaConexion) { Password = contrasena }.ConnectionString;
+
     /// <summary>Extrae el Initial Catalog de una cadena de conexión, o <c>null</c> si no se puede interpretar o está vacío.</summary>
     public static string? GetDatabase(string cadenaConexion)
     {
