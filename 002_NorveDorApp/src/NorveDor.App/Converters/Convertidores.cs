@@ -40,12 +40,7 @@ public sealed class HexToBrushConverter : IValueConverter
         {
             string texto => texto,
             DifferenceState estado => estado.ColorHex(),
-            RiskLevel nivel => nivel switch
-            {
-                RiskLevel.Destructivo => "#E53935",
-                RiskLevel.Advertencia => "#FF9800",
-                _ => "#4CAF50",
-            },
+            RiskLevel nivel => nivel.ColorHex(),
             TenantState tenant => tenant switch
             {
                 TenantState.AlDia => "#4CAF50",
