@@ -136,7 +136,7 @@ public class ReglasTests
         Assert.Equal("N'l''x'", SqlIdentifier.ToLiteral("l'x"));
         Assert.Equal("0x0AFF", SqlIdentifier.ToLiteral(new byte[] { 10, 255 }));
         Assert.Equal("1.5", SqlIdentifier.ToLiteral(1.5m));
-        Assert.Equal("'2024-02-03T04:05:06.0000000'", SqlIdentifier.ToLiteral(new DateTime(2024, 2, 3, 4, 5, 6)));
+        Assert.Equal("CAST('2024-02-03T04:05:06.1234567' AS datetime2)", SqlIdentifier.ToLiteral(new DateTime(2024, 2, 3, 4, 5, 6).AddTicks(1234567)));
         var patron = SqlIdentifier.LikeToRegex("cli_[0-9]%.db");
         Assert.Matches(patron, "cliA7xyz.db");
         Assert.DoesNotMatch(patron, "cliAbxyz.db");

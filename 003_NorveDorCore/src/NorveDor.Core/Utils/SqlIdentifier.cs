@@ -23,7 +23,7 @@ public static class SqlIdentifier
         bool b => b ? "1" : "0",
         byte[] bytes => ToHexLiteral(bytes),
         Guid g => "'" + g.ToString("D") + "'",
-        DateTime d => "'" + d.ToString("yyyy-MM-ddTHH:mm:ss.fffffff", CultureInfo.InvariantCulture) + "'",
+        DateTime d => "CAST('" + d.ToString("yyyy-MM-ddTHH:mm:ss.fffffff", CultureInfo.InvariantCulture) + "' AS datetime2)",
         DateTimeOffset d => "'" + d.ToString("yyyy-MM-ddTHH:mm:ss.fffffffzzz", CultureInfo.InvariantCulture) + "'",
         DateOnly d => "'" + d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "'",
         TimeSpan t => "'" + t.ToString("c", CultureInfo.InvariantCulture) + "'",
