@@ -1,10 +1,6 @@
-using Avalonia.Controls;
-using Avalonia.Platform.Storage;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.DependencyInjection;
 using NorveDor.App.Composition;
-using NorveDor.App.Desktop;
-using NorveDor.App.Services;
 using NorveDor.App.ViewModels;
 using NorveDor.Core.Abstractions;
 using NorveDor.Core.Models;
@@ -21,8 +17,13 @@ public sealed class ConexionesYConsultasTests
     private static readonly string ServidorInalcanzable =
         new SqlConnectionStringBuilder(Dacpacs.ServidorInalcanzable).DataSource;
 
-    private static ServiceProvider Servicios(string? rutaArchivo = null) =>
-        ServiciosApp.Construir(new EscritorioConDialogos(new Respuestas(rutaArchivo)));
+    /// <summary>La aplicación con los selectores de archivo contestados, por orden, con <paramref name="rutasArchivo"/>.</summary>
+    private static ServiceProvider Servicios(params string[] rutasArchivo)
+    {
+        var dialogos = new DialogosPrueba();
+        foreach (string ruta in rutasArchivo) dialogos.Archivos.Enqueue(ruta);
+        return ServiciosApp.Construir(new EscritorioConDialogos(dialogos));
+    }
 
     private static SavedConnection Inalcanzable() => new()
     {
@@ -115,7 +116,7 @@ public sealed class ConexionesYConsultasTests
     public async Task La_consulta_se_guarda_en_un_sql_y_se_vuelve_a_abrir()
     {
         string ruta = Path.Combine(Dacpacs.Temporal(), "ventas.sql");
-        using var servicios = Servicios(ruta);
+        using var servicios = Servicios(ruta, ruta);
         var principal = servicios.GetRequiredService<MainWindowViewModel>();
         principal.NuevaConsultaCommand.Execute(null);
         var consulta = Assert.IsType<QueryEditorViewModel>(principal.DocumentoActivo);
@@ -146,18 +147,5 @@ public sealed class ConexionesYConsultasTests
         Assert.StartsWith("Error ·", consulta.TextoResumen);
         Assert.StartsWith("Error en el lote 1: A network-related", consulta.Mensajes[^1]);
         Assert.Empty(consulta.Resultados);
-    }
-
-    /// <summary>El módulo de escritorio con los selectores de archivo contestados por la prueba.</summary>
-    private sealed class Respuestas(string? rutaArchivo) : IDialogService
-    {
-        public Task ShowMessageAsync(string titulo, string mensaje) => Task.CompletedTask;
-        public Task ShowErrorAsync(string titulo, string mensaje) => Task.CompletedTask;
-        public Task<bool> ConfirmAsync(string titulo, string mensaje, string textoAceptar) => Task.FromResult(false);
-        public Task<string?> OpenFileAsync(string titulo, params FilePickerFileType[] filtros) => Task.FromResult(rutaArchivo);
-        public Task<string?> SaveFileAsync(string titulo, string nombreSugerido, params FilePickerFileType[] filtros) =>
-            Task.FromResult(rutaArchivo);
-        public Task<bool> CopyTextAsync(string texto) => Task.FromResult(false);
-        public Task<T> ShowDialogAsync<T>(Control contenido) => throw new NotSupportedException();
     }
 }
