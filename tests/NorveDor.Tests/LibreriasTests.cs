@@ -72,6 +72,15 @@ public class LibreriasTests
         Assert.Contains("UPDATE [dbo].[Clientes] SET [Nombre] = N'Luis' WHERE [Id] = 2;", script);
         Assert.Contains("DELETE FROM [dbo].[Clientes] WHERE [Id] = 4;", script);
         Assert.Contains("dbo.Clientes", new HtmlReportGenerator().BuildDataReport(datos, script));
+
+        // En la transacción, cada lote corre solo si ella sigue abierta: tras un error no se confirma el resto.
+        Assert.Contains("DELETE FROM [dbo].[Clientes] WHERE [Id] = 4;\nGO\nIF @@TRANCOUNT = 0 SET NOEXEC ON;\nGO\n", script);
+        Assert.EndsWith("COMMIT TRANSACTION;\nGO\nSET NOEXEC OFF;\n", script);
+
+        // Sin IDENTITY_INSERT la llave identity no se lista: la asigna el destino.
+        resultado.Configuracion.TieneIdentity = true;
+        var sinIdentityInsert = await new DataScriptGenerator().GenerateAsync(datos, new DataCompareOptions { UsarIdentityInsert = false });
+        Assert.Contains("INSERT INTO [dbo].[Clientes] ([Nombre]) VALUES (N'O''Neil');", sinIdentityInsert);
     }
 
     [Fact]
@@ -86,6 +95,12 @@ public class LibreriasTests
         };
         Assert.Equal("SELECT [Codigo], [Precio] FROM [ventas].[Códigos]]] WITH (NOLOCK) WHERE Activo = 1 ORDER BY [Codigo] COLLATE Latin1_General_BIN2",
             DataQueryBuilder.BuildSelect(plan));
+
+        // Los bloques del modo rápido se acotan bajo la misma intercalación; el primero no tiene límite inferior.
+        Assert.EndsWith("WHERE [Codigo] COLLATE Latin1_General_BIN2 >= @desde AND [Codigo] COLLATE Latin1_General_BIN2 < @hasta AND (Activo = 1)\nORDER BY [Codigo] COLLATE Latin1_General_BIN2;",
+            DataQueryBuilder.BuildRangeSelect(plan, true));
+        Assert.EndsWith("WHERE [Codigo] COLLATE Latin1_General_BIN2 < @hasta AND (Activo = 1);",
+            DataQueryBuilder.BuildBlockHash(plan, true, tieneLimiteInferior: false));
     }
 
     [Fact]

@@ -32,7 +32,7 @@ public sealed class DataScriptGenerator : IDataScriptGenerator
         {
             sb.AppendLine("SET XACT_ABORT ON;");
             sb.AppendLine("BEGIN TRANSACTION;");
-            sb.AppendLine("GO");
+            CerrarLote(sb, opciones);
             sb.AppendLine();
         }
 
@@ -41,7 +41,7 @@ public sealed class DataScriptGenerator : IDataScriptGenerator
         {
             sb.AppendLine("-- Se deshabilitan las llaves foráneas porque el usuario lo pidió.");
             sb.AppendLine("EXEC sp_MSforeachtable @command1 = 'ALTER TABLE ? NOCHECK CONSTRAINT ALL';");
-            sb.AppendLine("GO");
+            CerrarLote(sb, opciones);
             sb.AppendLine();
         }
 
@@ -73,7 +73,7 @@ public sealed class DataScriptGenerator : IDataScriptGenerator
         {
             sb.AppendLine("-- Se vuelven a habilitar y validar las llaves foráneas.");
             sb.AppendLine("EXEC sp_MSforeachtable @command1 = 'ALTER TABLE ? WITH CHECK CHECK CONSTRAINT ALL';");
-            sb.AppendLine("GO");
+            CerrarLote(sb, opciones);
             sb.AppendLine();
         }
 
@@ -81,6 +81,8 @@ public sealed class DataScriptGenerator : IDataScriptGenerator
         {
             sb.AppendLine("COMMIT TRANSACTION;");
             sb.AppendLine("GO");
+            // Si un lote falló, los siguientes se compilaron sin ejecutarse: la sesión vuelve a ejecutar.
+            sb.AppendLine("SET NOEXEC OFF;");
         }
 
         progreso.Report("Script de datos generado", $"{total} tablas");
@@ -128,7 +130,8 @@ public sealed class DataScriptGenerator : IDataScriptGenerator
         if (filas.Count == 0) return;
 
         var destino = SqlIdentifier.QuoteTwoPart(tabla.Configuracion.EsquemaDestino, tabla.Configuracion.TablaDestino);
-        var llave = LlaveDe(tabla);
+        // Sin IDENTITY_INSERT la llave identity no se lista: el destino le asigna su propio valor.
+        IReadOnlyList<string> llave = tabla.Configuracion.TieneIdentity && !opciones.UsarIdentityInsert ? [] : LlaveDe(tabla);
         var columnas = llave.Concat(tabla.ColumnasComparadas).ToList();
         var listaColumnas = string.Join(", ", columnas.Select(SqlIdentifier.Quote));
 
@@ -141,16 +144,16 @@ public sealed class DataScriptGenerator : IDataScriptGenerator
         var enLote = 0;
         foreach (var fila in filas)
         {
-            var valores = fila.Llave.Concat(fila.ValoresOrigen!)
+            var valores = fila.Llave.Take(llave.Count).Concat(fila.ValoresOrigen!)
                 .Select(SqlIdentifier.ToLiteral);
             sb.AppendLine($"INSERT INTO {destino} ({listaColumnas}) VALUES ({string.Join(", ", valores)});");
             if (++enLote % Math.Max(1, opciones.TamanoLoteScript) == 0)
-                sb.AppendLine("GO");
+                CerrarLote(sb, opciones);
         }
 
         if (identity) sb.AppendLine($"SET IDENTITY_INSERT {destino} OFF;");
 
-        sb.AppendLine("GO");
+        CerrarLote(sb, opciones);
         sb.AppendLine();
     }
 
@@ -184,10 +187,10 @@ public sealed class DataScriptGenerator : IDataScriptGenerator
             sb.AppendLine($"UPDATE {destino} SET {string.Join(", ", asignaciones)} WHERE {filtro};");
 
             if (++enLote % Math.Max(1, opciones.TamanoLoteScript) == 0)
-                sb.AppendLine("GO");
+                CerrarLote(sb, opciones);
         }
 
-        sb.AppendLine("GO");
+        CerrarLote(sb, opciones);
         sb.AppendLine();
     }
 
@@ -208,11 +211,24 @@ public sealed class DataScriptGenerator : IDataScriptGenerator
             var filtro = CondicionLlave(llave, fila.Llave);
             sb.AppendLine($"DELETE FROM {destino} WHERE {filtro};");
             if (++enLote % Math.Max(1, opciones.TamanoLoteScript) == 0)
-                sb.AppendLine("GO");
+                CerrarLote(sb, opciones);
         }
 
-        sb.AppendLine("GO");
+        CerrarLote(sb, opciones);
         sb.AppendLine();
+    }
+
+    /// <summary>
+    /// Cierra un lote con GO. Dentro de la transacción, un lote de guarda hace que los siguientes solo se ejecuten
+    /// si ella sigue abierta: con XACT_ABORT un error la revierte, y sin la guarda los lotes restantes se
+    /// confirmarían uno a uno.
+    /// </summary>
+    private static void CerrarLote(StringBuilder sb, DataCompareOptions opciones)
+    {
+        sb.AppendLine("GO");
+        if (!opciones.UsarTransaccion) return;
+        sb.AppendLine("IF @@TRANCOUNT = 0 SET NOEXEC ON;");
+        sb.AppendLine("GO");
     }
 
     private static string CondicionLlave(IReadOnlyList<string> columnas, object?[] valores)

@@ -105,7 +105,9 @@ $"ORDER BY x.rn;";
     /// <summary>
     /// Huella de un bloque por el rango de llaves
     /// <c>[@desde, @hasta)</c>, con tres agregados en una sola pasada:
-    /// filas, suma de checksums y <c>CHECKSUM_AGG</c>.
+    /// filas, suma de checksums y <c>CHECKSUM_AGG</c>. El primer bloque va
+    /// sin límite inferior, como el último sin superior: las fronteras salen
+    /// del origen, y el destino puede tener llaves menores que la primera.
     /// </summary>
     /// <remarks>
     /// El <c>SUM</c> solo es seguro porque cada término se convierte a
@@ -117,13 +119,15 @@ $"ORDER BY x.rn;";
     /// </remarks>
     public static string BuildBlockHash(
         TableReadPlan plan,
-        bool tieneLimiteSuperior)
+        bool tieneLimiteSuperior,
+        bool tieneLimiteInferior = true)
     {
         if (plan.Llave.Count != 1)
             throw new InvalidOperationException(
                 "El modo rápido por bloques solo funciona con llaves de una sola columna.");
 
-        var llave = SqlIdentifier.Quote(plan.Llave[0].Nombre);
+        // El rango se compara bajo la misma intercalación con que se ordenaron las fronteras.
+        var llave = OrderBy([plan.Llave[0]]);
         // La misma proyección que se envía al comparador. Si el SQL hashea
         // una cosa y el comparador compara otra, ninguna discrepancia se
         // detectaría jamás y la tabla quedaría aparentemente limpia.
@@ -131,7 +135,9 @@ $"ORDER BY x.rn;";
             .Select(c => Proyeccion(plan, c, conAlias: false));
         var columnasConsulta = string.Join(", ", columnas);
 
-        var condiciones = new List<string> { $"{llave} >= @desde" };
+        var condiciones = new List<string>();
+        if (tieneLimiteInferior)
+            condiciones.Add($"{llave} >= @desde");
         if (tieneLimiteSuperior)
             condiciones.Add($"{llave} < @hasta");
         if (!string.IsNullOrWhiteSpace(plan.Filtro))
@@ -151,17 +157,21 @@ $"WHERE {string.Join(" AND ", condiciones)};";
     /// </summary>
     /// <remarks>
     /// Rango abierto por arriba (<c>[@desde, @hasta)</c>) para que dos
-    /// bloques consecutivos nunca lean la misma fila dos veces. Llave entre
+    /// bloques consecutivos nunca lean la misma fila dos veces; el primero
+    /// va sin <c>@desde</c> y el último sin <c>@hasta</c>. La llave de texto
+    /// se compara con la intercalación binaria del orden. Llave entre
     /// parámetros nombrados, nunca concatenada; el filtro del usuario va
     /// entre paréntesis para que no se rompa la precedencia de las
     /// condiciones anteriores.
     /// </remarks>
-    public static string BuildRangeSelect(TableReadPlan plan, bool tieneLimiteSuperior)
+    public static string BuildRangeSelect(TableReadPlan plan, bool tieneLimiteSuperior, bool tieneLimiteInferior = true)
     {
-        var llave = SqlIdentifier.Quote(plan.Llave[0].Nombre);
+        var llave = OrderBy([plan.Llave[0]]);
         var columnas = plan.Llave.Concat(plan.Comparadas).Select(c => Proyeccion(plan, c));
 
-        var condiciones = new List<string> { $"{llave} >= @desde" };
+        var condiciones = new List<string>();
+        if (tieneLimiteInferior)
+            condiciones.Add($"{llave} >= @desde");
         if (tieneLimiteSuperior)
             condiciones.Add($"{llave} < @hasta");
         if (!string.IsNullOrWhiteSpace(plan.Filtro))

@@ -172,6 +172,8 @@ public sealed class SqlDataComparer : IDataComparer
             var desde = limites[i];
             var hasta = i + 1 < limites.Count ? limites[i + 1] : null;
             var haySuperior = hasta is not null;
+            // El primer bloque también lee las llaves del destino menores que la primera frontera del origen.
+            var hayInferior = i > 0;
 
             progreso.Report("Comparando por bloques", configuracion.NombreOrigen, i + 1, limites.Count);
 
@@ -182,10 +184,10 @@ public sealed class SqlDataComparer : IDataComparer
             }
 
             var resumenOrigen = await LeerResumenBloqueAsync(
-                cadenaOrigen, DataQueryBuilder.BuildBlockHash(planOrigen, haySuperior), parametros, opciones, ct)
+                cadenaOrigen, DataQueryBuilder.BuildBlockHash(planOrigen, haySuperior, hayInferior), parametros, opciones, ct)
                 .ConfigureAwait(false);
             var resumenDestino = await LeerResumenBloqueAsync(
-                cadenaDestino, DataQueryBuilder.BuildBlockHash(planDestino, haySuperior), parametros, opciones, ct)
+                cadenaDestino, DataQueryBuilder.BuildBlockHash(planDestino, haySuperior, hayInferior), parametros, opciones, ct)
                 .ConfigureAwait(false);
 
             if (resumenOrigen == resumenDestino)
@@ -195,9 +197,9 @@ public sealed class SqlDataComparer : IDataComparer
             }
 
             await using var fuenteOrigen = CrearFuente(
-                cadenaOrigen, DataQueryBuilder.BuildRangeSelect(planOrigen, haySuperior), planOrigen, opciones, parametros);
+                cadenaOrigen, DataQueryBuilder.BuildRangeSelect(planOrigen, haySuperior, hayInferior), planOrigen, opciones, parametros);
             await using var fuenteDestino = CrearFuente(
-                cadenaDestino, DataQueryBuilder.BuildRangeSelect(planDestino, haySuperior), planDestino, opciones, parametros);
+                cadenaDestino, DataQueryBuilder.BuildRangeSelect(planDestino, haySuperior, hayInferior), planDestino, opciones, parametros);
 
             await foreach (var diferencia in MergeJoinComparer.CompareAsync(fuenteOrigen, fuenteDestino, comparador, true, ct).ConfigureAwait(false))
             {
