@@ -116,10 +116,7 @@ public sealed class DacFxSchemaComparer : ISchemaComparer
                 throw new InvalidOperationException("DacFx no pudo comparar los esquemas." + Environment.NewLine + errores);
             }
 
-            if (clavesIncluidas is not null)
-            {
-                AplicarSeleccion(resultado, clavesIncluidas, ct);
-            }
+            AplicarSeleccion(resultado, clavesIncluidas, opciones, ct);
 
             var generacion = resultado.GenerateScript(destino.BaseDatos, ct);
             if (!generacion.Success)
@@ -171,10 +168,7 @@ public sealed class DacFxSchemaComparer : ISchemaComparer
                         "DacFx no pudo comparar los esquemas antes de aplicar.", cronometro.Elapsed);
                 }
 
-                if (clavesIncluidas is not null)
-                {
-                    AplicarSeleccion(resultado, clavesIncluidas, ct);
-                }
+                AplicarSeleccion(resultado, clavesIncluidas, opciones, ct);
 
                 var publicacion = resultado.PublishChangesToDatabase(ct);
                 mensajes.AddRange(publicacion.Errors.Select(e => e.Message));
@@ -285,11 +279,13 @@ public sealed class DacFxSchemaComparer : ISchemaComparer
         => SqlConnectionStringBuilderService.WithDatabase(cadena, baseDatos);
 
     /// <summary>
-    /// Incluye o excluye cada diferencia según la selección del usuario.
+    /// Incluye o excluye cada diferencia según la selección del usuario. Sin selección se deja fuera
+    /// lo que filtran las opciones, como en la comparación.
     /// </summary>
     private static void AplicarSeleccion(
         SchemaComparisonResult resultado,
-        IReadOnlySet<string> clavesIncluidas,
+        IReadOnlySet<string>? clavesIncluidas,
+        SchemaComparisonOptions opciones,
         CancellationToken ct)
     {
         foreach (var diferencia in resultado.Differences)
@@ -301,7 +297,9 @@ public sealed class DacFxSchemaComparer : ISchemaComparer
             }
 
             var clave = ClaveDe(diferencia);
-            var debeIncluirse = clavesIncluidas.Contains(clave);
+            var (esquema, nombre) = NombreDe(diferencia);
+            var debeIncluirse = clavesIncluidas?.Contains(clave)
+                ?? (diferencia.Included && !EstaFiltrado(esquema, nombre, opciones));
             if (debeIncluirse && !diferencia.Included)
             {
                 resultado.Include(diferencia);
