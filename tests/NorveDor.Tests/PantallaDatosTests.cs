@@ -56,9 +56,10 @@ public sealed class PantallaDatosTests
         var tabla = new SqlTableInfo { Esquema = "dbo", Nombre = "Clientes", Columnas = [Col("Id", "int", 1), Col("Nombre", "nvarchar")] };
         var proyecto = Proyecto();
         proyecto.TablasDatos = [TableMatcher.Build(tabla, tabla)];
+        var dialogos = new DialogosPrueba();
         var datos = new DataCompareViewModel(principal, servicios.GetRequiredService<ITableMatcher>(), new ComparadorEnMemoria(),
             servicios.GetRequiredService<IDataScriptGenerator>(), servicios.GetRequiredService<IMetadataReader>(),
-            servicios.GetRequiredService<IReportGenerator>(), servicios.GetRequiredService<IDialogService>());
+            servicios.GetRequiredService<IReportGenerator>(), dialogos);
         datos.Configurar(proyecto, "origen", "destino");
 
         await datos.CompararAsync();
@@ -71,14 +72,19 @@ public sealed class PantallaDatosTests
 
         // Todos, en el orden de la llave: la igual (se conservan por defecto), el cambio en dos filas
         // (origen y destino), la nueva y la sobrante; la casilla va una vez por diferencia.
-        Assert.Equal([" = 1 Ana", "A ≠ 2 ≠ Luis", "B ≠ 2 ≠ Luisa", "A → 3 O'Neil", "B ← 4 Eva"], Filas(datos));
+        Assert.Equal([" = 1 Ana", "A ≠ 2 ≠ Luis", "B ≠ 2 ≠ Luisa", "A → 3 O'Neil", "B ← 4 Eva;Ruiz"], Filas(datos));
         Assert.Equal([false, true, false, true, true], datos.Filas.Select(f => f.SePuedeIncluir));
         datos.CambiarFiltroFilasCommand.Execute("Diferentes");
         Assert.Equal(["A ≠ 2 ≠ Luis", "B ≠ 2 ≠ Luisa"], Filas(datos));
         datos.CambiarFiltroFilasCommand.Execute("SoloEnOrigen");
         Assert.Equal(["A → 3 O'Neil"], Filas(datos));
         datos.CambiarFiltroFilasCommand.Execute("SoloEnDestino");
-        Assert.Equal(["B ← 4 Eva"], Filas(datos));
+        Assert.Equal(["B ← 4 Eva;Ruiz"], Filas(datos));
+        // El CSV entrecomilla el valor con el separador para que no se corran las columnas.
+        string csv = Path.Combine(Dacpacs.Temporal(), "clientes.csv");
+        dialogos.Archivos.Enqueue(csv);
+        await datos.ExportarCsvCommand.ExecuteAsync(null);
+        Assert.Equal(["Lado;Estado;Id;Nombre", "B;SoloEnDestino;4;\"Eva;Ruiz\""], File.ReadAllLines(csv));
         datos.CambiarFiltroFilasCommand.Execute("Todos");
         datos.Busqueda = "luisa";
         Assert.Equal(["B ≠ 2 ≠ Luisa"], Filas(datos));
@@ -103,7 +109,7 @@ public sealed class PantallaDatosTests
             IProgress<OperationProgress>? progreso = null, CancellationToken ct = default)
         {
             var origen = new InMemoryRowSource(["Id"], ["Nombre"], [new([1], ["Ana"]), new([2], ["Luis"]), new([3], ["O'Neil"])]);
-            var destino = new InMemoryRowSource(["Id"], ["Nombre"], [new([1], ["Ana"]), new([2], ["Luisa"]), new([4], ["Eva"])]);
+            var destino = new InMemoryRowSource(["Id"], ["Nombre"], [new([1], ["Ana"]), new([2], ["Luisa"]), new([4], ["Eva;Ruiz"])]);
             return new DataCompareResult { Tablas = [await MergeJoinComparer.AggregateAsync(tablas[0], origen, destino, opciones, ct)] };
         }
     }

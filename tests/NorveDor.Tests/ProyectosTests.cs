@@ -8,6 +8,7 @@ using NorveDor.App.Views;
 using NorveDor.Core.Comparison;
 using NorveDor.Core.Models;
 using NorveDor.Core.Projects;
+using NorveDor.Schema;
 using Xunit;
 
 namespace NorveDor.Tests;
@@ -52,6 +53,7 @@ public sealed class ProyectosTests
             editor.Destino.BaseDatos = "Ventas_QA";
             var opcion = editor.Opciones.Visibles.Single(o => o.Nombre == "Ignorar comentarios");
             ignorarComentarios = opcion.ValorBooleano = !opcion.ValorBooleano;
+            editor.Opciones.Visibles.Single(o => o.Nombre == "Ignorar opciones de índice").ValorBooleano = true;
         });
 
         var inicio = principal.GestorProyectos;
@@ -69,6 +71,9 @@ public sealed class ProyectosTests
             (reabierto.Destino.Servidor, reabierto.Destino.Usuario, reabierto.Destino.Contrasena, reabierto.Destino.BaseDatos));
         Assert.True(reabierto.Destino.UsaAutenticacionSql);
         Assert.Equal(ignorarComentarios, reabierto.Opciones.Visibles.Single(o => o.Nombre == "Ignorar comentarios").ValorBooleano);
+        var opciones = reabierto.Proyecto.OpcionesEsquema;
+        Assert.Equal((true, false), (opciones.IgnorarOpcionesDeIndice, opciones.IgnorarNombresDeIndices));
+        Assert.True(DacDeployOptionsMapper.ToDacDeployOptions(opciones).IgnoreIndexOptions);
 
         await inicio.QuitarCommand.ExecuteAsync(fila);
         Assert.DoesNotContain(inicio.Proyectos, p => p.RutaArchivo == ruta);

@@ -28,6 +28,7 @@ public static class DacDeployOptionsMapper
             IgnoreFileAndLogFilePath = opciones.IgnorarEspecificacionDeArchivos,
             IgnoreFileSize = opciones.IgnorarEspecificacionDeArchivos,
             IgnoreFilegroupPlacement = opciones.IgnorarGrupoDeArchivos,
+            IgnoreIndexOptions = opciones.IgnorarOpcionesDeIndice,
             IgnoreIdentitySeed = opciones.IgnorarIdentidad,
             IgnoreAnsiNulls = opciones.IgnorarAnsiNulls,
             IgnoreExtendedProperties = opciones.IgnorarPropiedadesExtendidas,

@@ -88,7 +88,7 @@ public sealed partial class OptionsGridViewModel : ObservableObject
         yield return Si("Opciones de tabla e índice", "Ignorar nombres de restricciones", "Comparar las restricciones por su definición y no por su nombre.",
             () => o.IgnorarNombresDeRestricciones, v => o.IgnorarNombresDeRestricciones = v);
         yield return Si("Opciones de tabla e índice", "Ignorar opciones de índice", "No comparar FILLFACTOR, PAD_INDEX ni las demás opciones de almacenamiento.",
-            () => o.IgnorarNombresDeIndices, v => o.IgnorarNombresDeIndices = v);
+            () => o.IgnorarOpcionesDeIndice, v => o.IgnorarOpcionesDeIndice = v);
         yield return Si("Opciones de tabla e índice", "Ignorar semilla de identidad", "No comparar el valor inicial de las columnas IDENTITY.",
             () => o.IgnorarIdentidad, v => o.IgnorarIdentidad = v);
         yield return Si("Opciones de tabla e índice", "Ignorar incremento de identidad", "No comparar el incremento de las columnas IDENTITY.",

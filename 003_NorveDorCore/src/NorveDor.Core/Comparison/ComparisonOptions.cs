@@ -18,6 +18,7 @@ public sealed class SchemaComparisonOptions
     public bool IgnorarUsuariosYRoles { get; set; } = true;
     public bool IgnorarNombresDeRestricciones { get; set; }
     public bool IgnorarNombresDeIndices { get; set; }
+    public bool IgnorarOpcionesDeIndice { get; set; }
     public bool IgnorarEspecificacionDeArchivos { get; set; } = true;
     public bool IgnorarGrupoDeArchivos { get; set; } = true;
     public bool IgnorarIdentidad { get; set; }
@@ -113,6 +114,7 @@ public sealed class SchemaComparisonOptions
         IgnorarUsuariosYRoles = IgnorarUsuariosYRoles,
         IgnorarNombresDeRestricciones = IgnorarNombresDeRestricciones,
         IgnorarNombresDeIndices = IgnorarNombresDeIndices,
+        IgnorarOpcionesDeIndice = IgnorarOpcionesDeIndice,
         IgnorarEspecificacionDeArchivos = IgnorarEspecificacionDeArchivos,
         IgnorarGrupoDeArchivos = IgnorarGrupoDeArchivos,
         IgnorarIdentidad = IgnorarIdentidad,

@@ -225,7 +225,7 @@ public sealed partial class QueryEditorViewModel : DocumentViewModel
         _ => valor.ToString() ?? string.Empty
     };
 
-    private static string EscaparCsv(string valor)
+    internal static string EscaparCsv(string valor)
     {
         if (!valor.Contains(';', StringComparison.Ordinal) && !valor.Contains('"', StringComparison.Ordinal) && !valor.Contains('\n', StringComparison.Ordinal))
             return valor;

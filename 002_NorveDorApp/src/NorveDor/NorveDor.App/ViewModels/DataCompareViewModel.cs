@@ -440,11 +440,11 @@ public sealed partial class DataCompareViewModel : DocumentViewModel
         await EjecutarAsync("Exportando el detalle", async (IProgress<OperationProgress>? _, CancellationToken ct) =>
         {
             var csv = new StringBuilder();
-            csv.AppendLine("Lado;Estado;" + string.Join(";", Columnas));
+            csv.AppendLine("Lado;Estado;" + string.Join(";", Columnas.Select(QueryEditorViewModel.EscaparCsv)));
             foreach (var fila in Filas)
             {
                 csv.Append(fila.Lado).Append(';').Append(fila.Estado).Append(';');
-                csv.AppendLine(string.Join(";", fila.Valores.Select(v => v?.ToString() ?? "NULL")));
+                csv.AppendLine(string.Join(";", fila.Valores.Select(v => QueryEditorViewModel.EscaparCsv(v?.ToString() ?? "NULL"))));
             }
 
             await File.WriteAllTextAsync(ruta, csv.ToString(), new UTF8Encoding(true), ct).ConfigureAwait(true);
