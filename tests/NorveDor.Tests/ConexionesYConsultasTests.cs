@@ -87,6 +87,11 @@ public sealed class ConexionesYConsultasTests
 
         Assert.StartsWith("No se pudo conectar:", conexiones.MensajeError);
         Assert.Null(conexiones.MensajeExito);
+
+        // Una cadena con una palabra clave desconocida es una prueba fallida, no una excepción.
+        var malformada = await servicios.GetRequiredService<IMetadataReader>().TestConnectionAsync("Server=srv;Clave=1");
+        Assert.False(malformada.Exito);
+        Assert.StartsWith("Cadena de conexión no válida:", malformada.Mensaje);
     }
 
     [Fact]

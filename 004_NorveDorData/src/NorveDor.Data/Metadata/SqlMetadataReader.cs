@@ -62,7 +62,7 @@ public sealed class SqlMetadataReader : IMetadataReader
             cronometro.Stop();
             return new ConnectionTestResult(false, $"No se pudo conectar: {ex.Message}", null, cronometro.Elapsed);
         }
-        catch (InvalidOperationException ex)
+        catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)
         {
             cronometro.Stop();
             return new ConnectionTestResult(false, $"Cadena de conexión no válida: {ex.Message}", null, cronometro.Elapsed);
