@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Data;
 using System.Diagnostics;
 using System.Linq;
@@ -345,7 +346,7 @@ public sealed class SqlMetadataReader : IMetadataReader
                 FilasAproximadas = conteos.TryGetValue(clave, out var f) ? f : 0L
             };
         }));
-        return new ReadOnlyResultList<SqlTableInfo>(resultado);
+        return new ReadOnlyCollection<SqlTableInfo>(resultado);
     }
 
     // --- Código fuente ------------------------------------------------------------------
