@@ -35,7 +35,7 @@ public static class Temas
 
     /// <summary>
     /// Variante de Avalonia sobre la que se asienta cada tema. Es lo que decide qué versión
-    /// de los recursos CJ* se resuelve.
+    /// de los recursos Color* se resuelve.
     /// </summary>
     public static ThemeVariant Variante(string nombre) => nombre switch
     {

@@ -70,14 +70,14 @@ public sealed class OverlayDialogHost : IDialogHost
             Child = recuadro,
         };
 
-        void Cerrado(object sender, object resultado)
+        void AlCerrar(object sender, object resultado)
         {
-            informacion.Cerrado -= Cerrado;
+            informacion.Cerrado -= AlCerrar;
             capa.Children.Remove(cortina);
             espera.TrySetResult(resultado);
         }
 
-        informacion.Cerrado += Cerrado;
+        informacion.Cerrado += AlCerrar;
         capa.Children.Add(cortina);
 
         return espera.Task.ContinueWith(

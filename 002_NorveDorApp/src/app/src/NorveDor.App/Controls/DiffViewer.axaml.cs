@@ -33,13 +33,13 @@ public partial class DiffViewer : UserControl
     private static readonly SideBySideDiffBuilder Constructor = new(new Differ());
 
     private static readonly IBrush Transparente = Brushes.Transparent;
-    private static readonly IBrush FondoAgregado = Color("#4CAF50", 58);
-    private static readonly IBrush FondoQuitado = Color("#E53935", 58);
-    private static readonly IBrush FondoModificado = Color("#FFB300", 58);
-    private static readonly IBrush FondoVacio = Color("#808080", 66);
-    private static readonly IBrush MarcaAgregado = Color("#4CAF50", 255);
-    private static readonly IBrush MarcaQuitado = Color("#E53935", 255);
-    private static readonly IBrush MarcaModificado = Color("#FFB300", 255);
+    private static readonly IBrush FondoAgregado = Pincel("#4CAF50", 58);
+    private static readonly IBrush FondoQuitado = Pincel("#E53935", 58);
+    private static readonly IBrush FondoModificado = Pincel("#FFB300", 58);
+    private static readonly IBrush FondoVacio = Pincel("#808080", 66);
+    private static readonly IBrush MarcaAgregado = Pincel("#4CAF50", 255);
+    private static readonly IBrush MarcaQuitado = Pincel("#E53935", 255);
+    private static readonly IBrush MarcaModificado = Pincel("#FFB300", 255);
 
     private readonly ObservableCollection<DiffLine> _origen = [];
     private readonly ObservableCollection<DiffLine> _destino = [];
@@ -211,7 +211,7 @@ public partial class DiffViewer : UserControl
             : $"{Math.Max(_diferenciaActual + 1, 1)} de {_indicesDiferencias.Count} diferencias";
     }
 
-    private static IBrush Color(string hex, byte opacidad)
+    private static IBrush Pincel(string hex, byte opacidad)
     {
         var color = Avalonia.Media.Color.Parse(hex);
         return new SolidColorBrush(
