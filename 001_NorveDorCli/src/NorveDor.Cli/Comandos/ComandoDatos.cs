@@ -88,7 +88,7 @@ internal static class ComandoDatos
             if (baseOrigen is null || baseDestino is null)
             {
                 Consola.Error("Las cadenas de conexión de --source y --target deben incluir la base de datos.");
-                return 2;
+                return CodigoSalida.Error;
             }
 
             Consola.Encabezado("Comparación de datos");
@@ -153,28 +153,28 @@ internal static class ComandoDatos
 
             if (resultado.TablasConError > 0)
             {
-                return 2;
+                return CodigoSalida.Error;
             }
 
             if (resultado.SonIguales)
             {
                 Consola.Exito("Los datos son iguales.");
-                return 0;
+                return CodigoSalida.Iguales;
             }
 
             Consola.Aviso($"{resultado.TablasConDiferencias} tabla(s) con diferencias.");
-            return 1;
+            return CodigoSalida.HayDiferencias;
         }
         catch (OperationCanceledException)
         {
             Consola.Error("La operación se canceló.");
-            return 2;
+            return CodigoSalida.Error;
         }
         catch (Exception ex)
         {
             Consola.Error(ex.Message);
             Log.Error(ex, "Error en el comando data");
-            return 2;
+            return CodigoSalida.Error;
         }
     }
 }

@@ -121,7 +121,7 @@ internal static class ComandoEsquema
                     Consola.Error(mensaje);
                 }
 
-                return 2;
+                return CodigoSalida.Error;
             }
 
             ComparisonSummary resumen = resultado.Resumen;
@@ -169,22 +169,22 @@ internal static class ComandoEsquema
             if (resumen.SonIguales)
             {
                 Consola.Exito("Los dos esquemas son equivalentes.");
-                return 0;
+                return CodigoSalida.Iguales;
             }
 
             Consola.Aviso($"{resumen.TotalDiferencias} diferencia(s).");
-            return 1;
+            return CodigoSalida.HayDiferencias;
         }
         catch (OperationCanceledException)
         {
             Consola.Error("La operación se canceló.");
-            return 2;
+            return CodigoSalida.Error;
         }
         catch (Exception ex)
         {
             Consola.Error(ex.Message);
             Log.Error(ex, "Error en el comando schema");
-            return 2;
+            return CodigoSalida.Error;
         }
     }
 }

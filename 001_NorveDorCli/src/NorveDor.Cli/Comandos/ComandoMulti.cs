@@ -139,7 +139,7 @@ internal static class ComandoMulti
             if (string.IsNullOrWhiteSpace(cadenaDestinos))
             {
                 Consola.Error("Indica --server con la cadena de conexión del servidor de las bases destino.");
-                return 2;
+                return CodigoSalida.Error;
             }
 
             List<string> bases = [];
@@ -149,7 +149,7 @@ internal static class ComandoMulti
                 if (!File.Exists(rutaLista))
                 {
                     Consola.Error($"No se encontró el archivo '{rutaLista}'.");
-                    return 2;
+                    return CodigoSalida.Error;
                 }
 
                 bases.AddRange((await File.ReadAllLinesAsync(rutaLista, ct).ConfigureAwait(false))
@@ -160,7 +160,7 @@ internal static class ComandoMulti
             if (bases.Count == 0 && string.IsNullOrWhiteSpace(patron))
             {
                 Consola.Error("Indica --targets con un archivo de nombres, o --pattern.");
-                return 2;
+                return CodigoSalida.Error;
             }
 
             var configuracion = new MultiTenantConfig
@@ -246,28 +246,28 @@ internal static class ComandoMulti
 
             if (resultado.BasesConError > 0)
             {
-                return 2;
+                return CodigoSalida.Error;
             }
 
             if (resultado.TodasAlDia)
             {
                 Consola.Exito("Todas las bases están al día.");
-                return 0;
+                return CodigoSalida.Iguales;
             }
 
             Consola.Aviso($"{resultado.BasesDesfasadas} base(s) desfasada(s).");
-            return 1;
+            return CodigoSalida.HayDiferencias;
         }
         catch (OperationCanceledException)
         {
             Consola.Error("La operación se canceló.");
-            return 2;
+            return CodigoSalida.Error;
         }
         catch (Exception ex)
         {
             Consola.Error(ex.Message);
             Log.Error(ex, "Error en el comando multi");
-            return 2;
+            return CodigoSalida.Error;
         }
     }
 }

@@ -93,7 +93,7 @@ internal static class ComandoSnapshot
             if (baseDatos is null)
             {
                 Consola.Error("La cadena de conexión debe incluir la base de datos.");
-                return 2;
+                return CodigoSalida.Error;
             }
 
             Consola.Encabezado("Snapshot de esquema");
@@ -121,13 +121,13 @@ internal static class ComandoSnapshot
         catch (OperationCanceledException)
         {
             Consola.Error("La operación se canceló.");
-            return 2;
+            return CodigoSalida.Error;
         }
         catch (Exception ex)
         {
             Consola.Error(ex.Message);
             Log.Error(ex, "Error en el comando snapshot");
-            return 2;
+            return CodigoSalida.Error;
         }
     }
 }
