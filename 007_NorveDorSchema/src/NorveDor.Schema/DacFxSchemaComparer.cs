@@ -49,7 +49,7 @@ public sealed class DacFxSchemaComparer : ISchemaComparer
                 {
                     errores.Add("DacFx no pudo completar la comparación y no devolvió un detalle.");
                 }
-                return (new List<ModelSchemaDifference>(), (IReadOnlyList<string>)errores);
+                return (new List<ModelSchemaDifference>(), errores);
             }
 
             var lista = new List<ModelSchemaDifference>();
@@ -65,7 +65,7 @@ public sealed class DacFxSchemaComparer : ISchemaComparer
 
             // Consideramos objetos idénticos los que están en ambos lados y no tienen diferencias.
             lista.AddRange(ObjetosIguales(resultado, lista, opciones, ct));
-            return (lista, (IReadOnlyList<string>)errores);
+            return (lista, errores);
         }, ct).ConfigureAwait(false);
 
         cronometro.Stop();
@@ -266,12 +266,12 @@ public sealed class DacFxSchemaComparer : ISchemaComparer
             Options = DacDeployOptionsMapper.ToDacDeployOptions(opciones)
         };
 
-    private static SchemaCompareEndpoint CrearExtremo(SchemaSource origen)
+    private static SchemaCompareEndpoint CrearExtremo(SchemaSource extremo)
     {
-        return origen.Tipo switch
+        return extremo.Tipo switch
         {
-            SchemaSourceKind.Dacpac => new SchemaCompareDacpacEndpoint(origen.RutaDacpac!),
-            _ => new SchemaCompareDatabaseEndpoint(CadenaConBase(origen.CadenaConexion!, origen.BaseDatos!))
+            SchemaSourceKind.Dacpac => new SchemaCompareDacpacEndpoint(extremo.RutaDacpac!),
+            _ => new SchemaCompareDatabaseEndpoint(CadenaConBase(extremo.CadenaConexion!, extremo.BaseDatos!))
         };
     }
 
