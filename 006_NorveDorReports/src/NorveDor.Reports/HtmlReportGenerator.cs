@@ -394,7 +394,7 @@ public sealed class HtmlReportGenerator : IReportGenerator
 
         sb.AppendLine("</summary>");
 
-        // Lado izquierdo = destino (lo que está today), derecho = origen (lo deseado).
+        // Lado izquierdo = destino (lo que está hoy), derecho = origen (lo deseado).
         var diff = _constructorDiff.BuildDiffModel(
             diferencia.ScriptDestino ?? string.Empty,
             diferencia.ScriptOrigen ?? string.Empty);
