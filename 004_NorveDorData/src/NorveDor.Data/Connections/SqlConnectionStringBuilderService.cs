@@ -129,7 +129,7 @@ public sealed class SqlConnectionStringBuilderService : IConnectionStringBuilder
             CommandTimeout = conexion.TiempoEsperaComando,
             ApplicationName = conexion.NombreAplicacion,
             TrustServerCertificate = conexion.TrustServerCertificate,
-            Encrypt = (Microsoft.Data.SqlClient.SqlConnectionEncryptOption)conexion.Cifrar,
+            Encrypt = conexion.Cifrar,
             MultipleActiveResultSets = false,
             Pooling = true
         };
