@@ -131,9 +131,9 @@ public sealed class SqlValueComparer
 
     private static int CompararNumerico(object izquierda, object derecha)
     {
-        if (izquierda is IComparable al && izquierda.GetType() == derecha.GetType())
+        if (izquierda is IComparable comparable && izquierda.GetType() == derecha.GetType())
         {
-            return al.CompareTo(derecha);
+            return comparable.CompareTo(derecha);
         }
 
         // Tipos mezclados (int vs decimal vs double): se normalizan a decimal y,
@@ -142,15 +142,15 @@ public sealed class SqlValueComparer
         {
             try
             {
-                var al2 = Convert.ToDecimal(izquierda, CultureInfo.InvariantCulture);
-                var dl2 = Convert.ToDecimal(derecha, CultureInfo.InvariantCulture);
-                return al2.CompareTo(dl2);
+                var decimalIzquierda = Convert.ToDecimal(izquierda, CultureInfo.InvariantCulture);
+                var decimalDerecha = Convert.ToDecimal(derecha, CultureInfo.InvariantCulture);
+                return decimalIzquierda.CompareTo(decimalDerecha);
             }
             catch (OverflowException)
             {
-                var ad = Convert.ToDouble(izquierda, CultureInfo.InvariantCulture);
-                var bd = Convert.ToDouble(derecha, CultureInfo.InvariantCulture);
-                return ad.CompareTo(bd);
+                var dobleIzquierda = Convert.ToDouble(izquierda, CultureInfo.InvariantCulture);
+                var dobleDerecha = Convert.ToDouble(derecha, CultureInfo.InvariantCulture);
+                return dobleIzquierda.CompareTo(dobleDerecha);
             }
         }
 
