@@ -294,11 +294,11 @@ public sealed partial class SchemaCompareViewModel : DocumentViewModel
             var script = await _comparador.GenerateScriptAsync(
                 _proyecto.Origen, _proyecto.Destino, opciones, incluidas, progreso, ct);
 
-            var titulo = ConstruirEncabezado(incluidas) + script;
+            var scriptConEncabezado = ConstruirEncabezado(incluidas) + script;
             var origen = _proyecto.Origen;
             var destino = _proyecto.Destino;
 
-            _principal.AbrirScript(titulo, DescripcionOrigen, DescripcionDestino,
+            _principal.AbrirScript(scriptConEncabezado, DescripcionOrigen, DescripcionDestino,
                 destino.CadenaConexion, destino.BaseDatos,
                 (p, token) => _comparador.ApplyAsync(origen, destino, opciones, incluidas, p, token));
         });

@@ -145,7 +145,7 @@ public sealed partial class ScriptViewModel : DocumentViewModel
             Riesgos.Add(hallazgo);
         }
 
-        NivelRiesgo = RiskAnalyzer.MaxLevel(Riesgos.ToArray());
+        NivelRiesgo = RiskAnalyzer.MaxLevel(Riesgos);
 
         TotalLotes = SqlBatchSplitter.CountBatches(Script);
     }
