@@ -14,9 +14,9 @@ namespace NorveDor.App.Views;
 
 public partial class ProjectEditorView : UserControl
 {
-    private partial class XamlClosure_10
+    private partial class PlantillasExtremo
     {
-        public static object Build_3(System.IServiceProvider b)
+        public static object CrearPanelExtremo(System.IServiceProvider servicios)
         {
             static TextBlock Etiqueta(string texto)
             {
@@ -37,13 +37,13 @@ public partial class ProjectEditorView : UserControl
                 Padding = new Thickness(8, 4, 8, 4),
                 Margin = new Thickness(0, 0, 0, 10)
             };
-            cabecera.Bind(Border.BackgroundProperty, new DynamicResourceExtension("SystemAccentColorDark2").ProvideValue(b));
+            cabecera.Bind(Border.BackgroundProperty, new DynamicResourceExtension("SystemAccentColorDark2").ProvideValue(servicios));
             campos.Children.Add(cabecera);
 
             var titulo = new TextBlock
             {
                 FontWeight = FontWeight.SemiBold,
-                Foreground = new ImmutableSolidColorBrush(4294967295)
+                Foreground = new ImmutableSolidColorBrush(Colors.White)
             };
             titulo.Bind(TextBlock.TextProperty, new Binding("Titulo"));
             cabecera.Child = titulo;
@@ -67,7 +67,7 @@ public partial class ProjectEditorView : UserControl
             {
                 HorizontalAlignment = HorizontalAlignment.Left,
                 ItemsSource = EndpointViewModel.Autenticaciones,
-                ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)Build_4(b))
+                ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)CrearTextoAutenticacion(servicios))
             };
             autenticacion.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Autenticacion"));
             campos.Children.Add(autenticacion);
@@ -113,11 +113,11 @@ public partial class ProjectEditorView : UserControl
             resultado.Bind(TextBlock.TextProperty, new Binding("ResultadoPrueba"));
             resultado.Bind(Visual.IsVisibleProperty, new Binding("ResultadoPrueba")
             {
-                Converter = new StaticResourceExtension("NoEsNulo").ProvideValue(b) as IValueConverter
+                Converter = new StaticResourceExtension("NoEsNulo").ProvideValue(servicios) as IValueConverter
             });
             resultado.Bind(TextBlock.ForegroundProperty, new Binding("PruebaOk")
             {
-                Converter = new StaticResourceExtension("PruebaAPincel").ProvideValue(b) as IValueConverter
+                Converter = new StaticResourceExtension("PruebaAPincel").ProvideValue(servicios) as IValueConverter
             });
             campos.Children.Add(resultado);
 
@@ -125,7 +125,7 @@ public partial class ProjectEditorView : UserControl
         }
 
         /// <summary>La plantilla de cada modo de autenticación del combo: su nombre.</summary>
-        public static object Build_4(System.IServiceProvider b)
+        public static object CrearTextoAutenticacion(System.IServiceProvider servicios)
         {
             var texto = new TextBlock();
             texto.Bind(TextBlock.TextProperty, new Binding());
@@ -134,5 +134,5 @@ public partial class ProjectEditorView : UserControl
     }
 
     private static FuncDataTemplate<object> CrearPlantillaAutenticacion() =>
-        new((_, _) => (Control)XamlClosure_10.Build_4(null!));
+        new((_, _) => (Control)PlantillasExtremo.CrearTextoAutenticacion(null!));
 }

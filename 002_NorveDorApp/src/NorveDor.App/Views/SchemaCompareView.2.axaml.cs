@@ -259,7 +259,7 @@ public partial class SchemaCompareView : UserControl
         new FuncDataTemplate(_ => true, (_, _) => BuildSelectionCell());
 
     private IDataTemplate CreateRiskCellTemplate() =>
-        new FuncDataTemplate(_ => true, (_, _) => BuildStatusCell());
+        new FuncDataTemplate(_ => true, (_, _) => BuildRiskCell());
 
     private TabItem DetailTab(string headerPath, string contentPath)
     {

@@ -42,7 +42,7 @@ public partial class SchemaCompareView : UserControl
         return check;
     }
 
-    private Control BuildStatusCell()
+    private Control BuildRiskCell()
     {
         var panel = new StackPanel
         {
