@@ -135,20 +135,12 @@ $"ORDER BY x.rn;";
             .Select(c => Proyeccion(plan, c, conAlias: false));
         var columnasConsulta = string.Join(", ", columnas);
 
-        var condiciones = new List<string>();
-        if (tieneLimiteInferior)
-            condiciones.Add($"{llave} >= @desde");
-        if (tieneLimiteSuperior)
-            condiciones.Add($"{llave} < @hasta");
-        if (!string.IsNullOrWhiteSpace(plan.Filtro))
-            condiciones.Add($"({plan.Filtro})");
-
         return
 $"SELECT COUNT_BIG(*)                                        AS filas,\n" +
 $"       ISNULL(SUM(CAST(BINARY_CHECKSUM({columnasConsulta}) AS bigint)), 0) AS suma,\n" +
 $"       ISNULL(CHECKSUM_AGG(BINARY_CHECKSUM({columnasConsulta})), 0)        AS agregado\n" +
 $"FROM {SqlIdentifier.QuoteTwoPart(plan.Esquema, plan.Tabla)} WITH (NOLOCK)\n" +
-$"WHERE {string.Join(" AND ", condiciones)};";
+$"WHERE {CondicionesDeRango(plan, llave, tieneLimiteSuperior, tieneLimiteInferior)};";
     }
 
     /// <summary>
@@ -169,6 +161,19 @@ $"WHERE {string.Join(" AND ", condiciones)};";
         var llave = OrderBy([plan.Llave[0]]);
         var columnas = plan.Llave.Concat(plan.Comparadas).Select(c => Proyeccion(plan, c));
 
+        return
+$"SELECT {string.Join(", ", columnas)}\n" +
+$"FROM {SqlIdentifier.QuoteTwoPart(plan.Esquema, plan.Tabla)} WITH (NOLOCK)\n" +
+$"WHERE {CondicionesDeRango(plan, llave, tieneLimiteSuperior, tieneLimiteInferior)}\n" +
+$"ORDER BY {OrderBy(plan.Llave)};";
+    }
+
+    /// <summary>
+    /// El rango de un bloque y el filtro del usuario: la huella y la lectura del bloque
+    /// tienen que ver exactamente las mismas filas.
+    /// </summary>
+    private static string CondicionesDeRango(TableReadPlan plan, string llave, bool tieneLimiteSuperior, bool tieneLimiteInferior)
+    {
         var condiciones = new List<string>();
         if (tieneLimiteInferior)
             condiciones.Add($"{llave} >= @desde");
@@ -176,12 +181,7 @@ $"WHERE {string.Join(" AND ", condiciones)};";
             condiciones.Add($"{llave} < @hasta");
         if (!string.IsNullOrWhiteSpace(plan.Filtro))
             condiciones.Add($"({plan.Filtro})");
-
-        return
-$"SELECT {string.Join(", ", columnas)}\n" +
-$"FROM {SqlIdentifier.QuoteTwoPart(plan.Esquema, plan.Tabla)} WITH (NOLOCK)\n" +
-$"WHERE {string.Join(" AND ", condiciones)}\n" +
-$"ORDER BY {OrderBy(plan.Llave)};";
+        return string.Join(" AND ", condiciones);
     }
 
     /// <summary>Cuenta las filas que entran en la comparación.</summary>
